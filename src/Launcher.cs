@@ -287,7 +287,7 @@ namespace BravoMex
             using (var g = Graphics.FromImage(bmp))
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                RectangleF box = new RectangleF(1, 1, size - 2, size - 2);
+                Rectangle box = new Rectangle(1, 1, size - 2, size - 2);
                 using (var blue = new SolidBrush(Color.FromArgb(66, 133, 244))) g.FillPie(blue, box, -10f, 100f);
                 using (var green = new SolidBrush(Color.FromArgb(52, 168, 83))) g.FillPie(green, box, 90f, 90f);
                 using (var yellow = new SolidBrush(Color.FromArgb(251, 188, 5))) g.FillPie(yellow, box, 180f, 60f);

@@ -116,7 +116,6 @@ internal class Program
             return;
         }
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -448,6 +447,10 @@ internal class Program
                 Console.WriteLine("  TrialExhaustedException thrown (expected once trial is used up).");
             }
         }
+        catch (TrialExhaustedException)
+        {
+            Console.WriteLine("  TrialExhaustedException thrown (expected once trial is used up).");
+        }
         catch (LicenseException ex)
         {
             Console.WriteLine($"FAILED: {ex.Message}");
@@ -501,7 +504,6 @@ internal class Program
     /// </summary>
     private static void RunEditorPreview()
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -519,7 +521,6 @@ internal class Program
     /// </summary>
     private static void RunEditorSnapshot(string outputPath, int step, bool withTakeoff = false)
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -693,7 +694,6 @@ internal class Program
                 .ToList();
         }
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -761,7 +761,6 @@ internal class Program
     /// </summary>
     private static void RunOfflineDownloadTest()
     {
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
@@ -820,7 +819,7 @@ internal class Program
                 var firstFile = Directory.GetFiles(cacheDir, "*.jpg", SearchOption.AllDirectories).FirstOrDefault();
                 if (firstFile != null)
                 {
-                    var rel = Path.GetRelativePath(cacheDir, firstFile).Replace('\\', '/');
+                    var rel = firstFile.Substring(cacheDir.Length + 1).Replace('\\', '/');
                     sampleUrl = "https://tilecache.dalriria.local/" + rel;
                 }
             }

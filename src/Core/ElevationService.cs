@@ -29,6 +29,7 @@ public class ElevationLookupException : Exception
 public static class ElevationService
 {
     private const string ApiBaseUrl = "https://api.opentopodata.org/v1/srtm90m";
+    private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NORRIMEX_ELEVATION_URL") ?? ApiBaseUrl;
     private const int MaxLocationsPerRequest = 100;
 
     // Slightly over the service's 1 req/s limit — a bit more conservative than formally
@@ -105,7 +106,7 @@ public static class ElevationService
 
         var locationsParam = string.Join("|", batch.Select(p =>
             p.lat.ToString(CultureInfo.InvariantCulture) + "," + p.lng.ToString(CultureInfo.InvariantCulture)));
-        var url = ApiBaseUrl + "?locations=" + Uri.EscapeDataString(locationsParam);
+        var url = ApiUrl + "?locations=" + Uri.EscapeDataString(locationsParam);
 
         HttpResponseMessage response;
         try

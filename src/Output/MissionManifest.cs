@@ -130,9 +130,9 @@ public static class MissionHistoryStore
         lock (Lock)
         {
             var pending = LoadPending(userId);
-            foreach (var (missionId, revision) in sent)
-                if (pending.TryGetValue(missionId, out string? current) && current == revision)
-                    pending.Remove(missionId);
+            foreach (var sentRevision in sent)
+                if (pending.TryGetValue(sentRevision.Key, out string? current) && current == sentRevision.Value)
+                    pending.Remove(sentRevision.Key);
             SavePending(userId, pending);
         }
     }

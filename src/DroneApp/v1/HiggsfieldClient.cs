@@ -52,6 +52,7 @@ namespace BravoMex
         private static readonly HttpClient s_httpClient = new HttpClient();
 
         private const string BaseUrl = "https://api.higgsfield.ai";
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("NORRIMEX_HIGGSFIELD_URL") ?? BaseUrl;
         private const string TextToImageEndpoint = "/higgsfield-ai/soul/v2/standard";
         private const int PollIntervalMs = 2000;
         private const int MaxPollAttempts = 60; // ~2 minutes
@@ -73,12 +74,12 @@ namespace BravoMex
 
         private static async Task<string> SubmitAsync(HiggsfieldCredentials credentials, string prompt, CancellationToken cancellationToken)
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + TextToImageEndpoint);
+            using var request = new HttpRequestMessage(HttpMethod.Post, ApiUrl + TextToImageEndpoint);
             request.Headers.Add("Authorization", $"Key {credentials.ApiKeyId}:{credentials.ApiKeySecret}");
             request.Content = new StringContent(JsonSerializer.Serialize(new { prompt = prompt }), Encoding.UTF8, "application/json");
 
             using var response = await s_httpClient.SendAsync(request, cancellationToken);
-            var body = await response.Content.ReadAsStringAsync(cancellationToken);
+            var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
             {
                 throw new HiggsfieldGenerationException($"Higgsfield menolak permintaan ({(int)response.StatusCode}): {body}");
@@ -102,7 +103,7 @@ namespace BravoMex
                 request.Headers.Add("Authorization", $"Key {credentials.ApiKeyId}:{credentials.ApiKeySecret}");
 
                 using var response = await s_httpClient.SendAsync(request, cancellationToken);
-                var body = await response.Content.ReadAsStringAsync(cancellationToken);
+                var body = await response.Content.ReadAsStringAsync();
                 if (!response.IsSuccessStatusCode)
                 {
                     throw new HiggsfieldGenerationException($"Gagal cek status ({(int)response.StatusCode}): {body}");

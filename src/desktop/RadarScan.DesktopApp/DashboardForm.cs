@@ -237,7 +237,7 @@ namespace BravoMex
             try
             {
                 var url = await LicenseClient.CreateUpgradeCheckoutAsync(_credentials, _session);
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Browser.Open(url);
 
                 var answer = MessageBox.Show(
                     this,
@@ -300,7 +300,7 @@ namespace BravoMex
             var tutorialButton = new PillButton { Text = Localization.T("dashboard.tutorial"), Style = PillStyle.OnNavy, Radius = 10, Font = Theme.BodySemibold(9f) };
             tutorialButton.Size = new Size(MeasurePill(tutorialButton), Theme.S(38));
             tutorialButton.Margin = new Padding(Theme.S(8), 0, 0, 0);
-            tutorialButton.Click += (s, e) => Process.Start(new ProcessStartInfo(TutorialUrl) { UseShellExecute = true });
+            tutorialButton.Click += (s, e) => Browser.Open(TutorialUrl);
             var checkUpdateButton = new PillButton { Text = Localization.T("update.check_button"), Style = PillStyle.OnNavy, Radius = 10, Font = Theme.BodySemibold(9f) };
             checkUpdateButton.Size = new Size(MeasurePill(checkUpdateButton), Theme.S(38));
             checkUpdateButton.Margin = new Padding(Theme.S(8), 0, 0, 0);
@@ -421,7 +421,7 @@ namespace BravoMex
             _searchBox.Font = Theme.Body(10f);
             _searchBox.ForeColor = Theme.Navy;
             _searchBox.BackColor = Theme.Surface;
-            _searchBox.PlaceholderText = Localization.T("dashboard.search");
+            NativeMethods.SetCueBanner(_searchBox, Localization.T("dashboard.search"));
             _searchBox.AccessibleName = Localization.T("dashboard.search");
             _searchBox.GotFocus += (s, e) => _searchFrame.Invalidate();
             _searchBox.LostFocus += (s, e) => _searchFrame.Invalidate();
@@ -485,7 +485,7 @@ namespace BravoMex
                 Theme.PaintCard(g, iconRect, Theme.S(14), Color.White, Theme.Line, 1f);
                 int pad = Theme.S(3);
                 AppAssets.Draw(g, "petakeun3d.png", new RectangleF(iconRect.X + pad, iconRect.Y + pad,
-                    iconRect.Width - pad * 2, iconRect.Height - pad * 2), 1f, removeBackground: false);
+                    iconRect.Width - pad * 2, iconRect.Height - pad * 2), 1f);
             };
             _pk3dBanner.Controls.Add(new Label { Text = Localization.T("dashboard.pk3d_title"), AutoSize = true, Font = Theme.BodySemibold(11f), ForeColor = Theme.Navy, BackColor = Theme.TealTint, Location = new Point(Theme.S(84), Theme.S(18)) });
             _pk3dMessage = new Label { AutoSize = false, AutoEllipsis = true, Font = Theme.Body(9.25f), ForeColor = Theme.Muted, BackColor = Theme.TealTint, Location = new Point(Theme.S(84), Theme.S(44)) };
@@ -512,7 +512,7 @@ namespace BravoMex
         {
             string target = PetaKeun3DLink.DesktopInstalled() ? "petakeun3d://buka" : _pk3dRelease?.Url;
             if (target == null) return;
-            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            try { Browser.Open(target); }
             catch (System.ComponentModel.Win32Exception ex)
             {
                 MessageBox.Show(this, ex.Message, Localization.T("dashboard.pk3d_title"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
