@@ -1,13 +1,14 @@
 #!/usr/bin/env bash
 # Starts NorriMex Mapper here: the stand-in server (stubs/standin_server.py) on a free loopback
-# port with its settings written next to the program, the browser stand-in (stubs/xdg-open) on
+# port with its settings written next to the program (its state kept in $NORRIMEX_STANDIN_STATE,
+# default ~/.norrimex-standin.json), the browser stand-in (stubs/xdg-open) on
 # PATH, and the program under Mono (under xvfb-run when no DISPLAY is set). Arguments go to the program.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 bin="$root/src/bin/Debug/net48"
 [ -f "$bin/BravoMex.exe" ] || dotnet build "$root/src/BravoMex.csproj" -v q -nologo >&2
 log="$(mktemp)"
-python3 "$root/stubs/standin_server.py" --write-settings "$bin" >"$log" &
+python3 "$root/stubs/standin_server.py" --write-settings "$bin" --state "${NORRIMEX_STANDIN_STATE:-$HOME/.norrimex-standin.json}" >"$log" &
 server=$!
 trap 'kill $server 2>/dev/null || true; rm -f "$log"' EXIT
 until grep -q READY "$log"; do sleep 0.1; done

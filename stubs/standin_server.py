@@ -14,8 +14,9 @@ One small server on loopback (Python standard library only) plays:
   * opentopodata's elevation API: a computed terrain, no data outside |lat| <= 60.
   * The satellite tile server: a blank tile for each tile asked.
 
-Usage: standin_server.py [--port N] [--write-settings DIR]
+Usage: standin_server.py [--port N] [--write-settings DIR] [--state FILE] [--parent PID]
   --write-settings DIR writes supabase.local.json and higgsfield.local.json pointing at this server.
+  --state FILE keeps refresh tokens, missions and releases across restarts.
 Prints "READY <port>" once it listens.
 """
 import argparse, base64, hashlib, json, math, os, secrets, sys, threading
@@ -37,6 +38,13 @@ missions = {}         # mission id -> row {id, user_id, data}
 releases = []         # rows {app, version, url, notes, required}
 jobs = {}             # higgsfield request id -> polls answered
 checkouts = {}        # order id -> "unpaid"
+state_file = None
+
+
+def save_state():
+    if state_file:
+        with open(state_file, "w") as f:
+            json.dump({"refresh_tokens": sorted(refresh_tokens), "missions": missions, "releases": releases}, f)
 
 
 def b64url(data):
@@ -102,6 +110,12 @@ class Handler(BaseHTTPRequestHandler):
         self.route("DELETE")
 
     def route(self, method):
+        self.handle_route(method)
+        if method != "GET":
+            with lock:
+                save_state()
+
+    def handle_route(self, method):
         url = urlparse(self.path)
         q = {k: v[0] for k, v in parse_qs(url.query).items()}
         path = url.path
@@ -213,7 +227,17 @@ def main():
     parser = argparse.ArgumentParser()
     parser.add_argument("--port", type=int, default=0)
     parser.add_argument("--write-settings")
+    parser.add_argument("--state")
+    parser.add_argument("--parent", type=int, help="exit when this process is gone")
     args = parser.parse_args()
+    global state_file
+    state_file = args.state
+    if state_file and os.path.exists(state_file):
+        with open(state_file) as f:
+            saved = json.load(f)
+        refresh_tokens.update(saved["refresh_tokens"])
+        missions.update(saved["missions"])
+        releases.extend(saved["releases"])
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     port = server.server_address[1]
     if args.write_settings:
@@ -222,6 +246,15 @@ def main():
             json.dump({"url": base, "anonKey": ANON_KEY}, f)
         with open(os.path.join(args.write_settings, "higgsfield.local.json"), "w") as f:
             json.dump({"apiKeyId": HIGGSFIELD_KEY_ID, "apiKeySecret": HIGGSFIELD_KEY_SECRET}, f)
+    if args.parent:
+        def watch():
+            while True:
+                try:
+                    os.kill(args.parent, 0)
+                except OSError:
+                    os._exit(0)
+                threading.Event().wait(1)
+        threading.Thread(target=watch, daemon=True).start()
     print("READY %d" % port, flush=True)
     server.serve_forever()
 

@@ -51,9 +51,9 @@ public class MissionEditorControl : UserControl
     private readonly Label _nameLabel = new() { AutoSize = true };
     private readonly Label _stateLabel = new() { AutoSize = true };
     private readonly StepperControl _stepper;
-    private readonly Label _stepOf = new() { AutoSize = true }, _title = new() { AutoSize = true }, _desc = new() { AutoSize = false };
+    private readonly Label _stepOf = new() { AutoSize = true }, _title = new() { AutoSize = true, UseMnemonic = false }, _desc = new() { AutoSize = false, UseMnemonic = false };
     private readonly FlowLayoutPanel _content = new() { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
-    private readonly FlowLayoutPanel _footer = new() { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom };
+    private readonly FlowLayoutPanel _footer = new() { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, WrapContents = false };
     private readonly Dictionary<string, Label> _hud = new();
 
     /// <summary>Message boxes go through here (a test may answer them).</summary>
@@ -270,12 +270,12 @@ public class MissionEditorControl : UserControl
     private void AddFooterButton(string key, PillStyle style, Action action)
     {
         var button = new PillButton { Text = Localization.T(key), Style = style, Radius = 10, Height = Theme.S(40), Font = Theme.BodySemibold(9f) };
-        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Theme.S(32);
+        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Theme.S(24);
         button.Click += (s, e) => action();
         _footer.Controls.Add(button);
     }
 
-    private int ContentWidth => Theme.S(364);
+    private int ContentWidth => Theme.S(340);
 
     private void AddToContent(Control control, int height)
     {
@@ -352,8 +352,14 @@ public class MissionEditorControl : UserControl
     private void BuildDroneStep()
     {
         AddCaption(Localization.T("editor.choose_drone"));
+        var grid = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = true, BackColor = Theme.Surface };
         foreach (var drone in DroneCatalog.All)
-            AddCard(CardVariant.Drone, "drone", drone.Name, "", drone == _drone, () => { _drone = drone; _sensorMode = 0; Regenerate(); GoToStep(2); }, Theme.S(44));
+        {
+            var card = new CardButton { Variant = CardVariant.Drone, Title = drone.Name, Selected = drone == _drone, Size = new Size((ContentWidth - Theme.S(8)) / 2, Theme.S(44)), Margin = new Padding(0, 0, Theme.S(4), Theme.S(6)) };
+            card.Click += (s, e) => { _drone = drone; _sensorMode = 0; Regenerate(); GoToStep(2); };
+            grid.Controls.Add(card);
+        }
+        AddToContent(grid, (DroneCatalog.All.Count + 1) / 2 * Theme.S(50));
         AddCaption(Localization.T("editor.sensor_mode"));
         AddSegment(_drone.SensorModes.Select(m => (m.Label, $"{m.ImageWidthPx}×{m.ImageHeightPx}")).ToArray(), _sensorMode, i => { _sensorMode = i; Regenerate(); });
         AddNote(Localization.T("editor.drone_note"));

@@ -3,6 +3,8 @@ using System.Net;
 using System.Reflection;
 using BravoMex;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BravoMex.Tests;
 
 /// <summary>
@@ -32,7 +34,7 @@ public static class StandIn
 
     public static void Start(int port = 0)
     {
-        var info = new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "standin_server.py")}\" --port {port} --write-settings \"{AppContext.BaseDirectory.TrimEnd('/')}\"")
+        var info = new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "standin_server.py")}\" --port {port} --parent {Process.GetCurrentProcess().Id} --write-settings \"{AppContext.BaseDirectory.TrimEnd('/')}\"")
         { UseShellExecute = false, RedirectStandardOutput = true };
         s_server = Process.Start(info)!;
         var ready = s_server.StandardOutput.ReadLine()!;
@@ -75,7 +77,7 @@ public static class StandIn
         target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(target, args);
 }
 
-/// <summary>A one-route HTTP server on loopback whose answer a test chooses, for error paths the stand-in never takes.</summary>
+/// <summary>An HTTP server on loopback whose answers a test chooses (a 302's body is its Location), for error paths the stand-in never takes.</summary>
 public sealed class FakeServer : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -98,6 +100,7 @@ public sealed class FakeServer : IDisposable
                 try { context = await _listener.GetContextAsync(); } catch { return; }
                 lock (Requests) Requests.Add(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery);
                 var (status, body) = answer(context.Request);
+                if (status == 302) (context.Response.RedirectLocation, body) = (body, "");
                 var bytes = System.Text.Encoding.UTF8.GetBytes(body);
                 context.Response.StatusCode = status;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
