@@ -17,6 +17,7 @@ public static class StandIn
     private static Process? s_server;
     public static string BaseUrl { get; private set; } = "";
     public static readonly SupabaseCredentials Credentials;
+    private static readonly string StateFile = Path.Combine(Path.GetTempPath(), "norrimex-standin-" + Guid.NewGuid().ToString("N") + ".json");
 
     static StandIn()
     {
@@ -34,7 +35,7 @@ public static class StandIn
 
     public static void Start(int port = 0)
     {
-        var info = new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "standin_server.py")}\" --port {port} --parent {Process.GetCurrentProcess().Id} --write-settings \"{AppContext.BaseDirectory.TrimEnd('/')}\"")
+        var info = new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "standin_server.py")}\" --port {port} --state \"{StateFile}\" --parent {Process.GetCurrentProcess().Id} --write-settings \"{AppContext.BaseDirectory.TrimEnd('/')}\"")
         { UseShellExecute = false, RedirectStandardOutput = true };
         s_server = Process.Start(info)!;
         var ready = s_server.StandardOutput.ReadLine()!;
