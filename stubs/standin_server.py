@@ -60,7 +60,7 @@ def issue_session():
 
 def ground(lat, lng):
     """Terrain: a slope rising to the north-east plus a hill, in metres."""
-    return round(700 + (lat + 6.92) * 20000 + (lng - 107.6) * 5000 + 40 * math.exp(-((lat + 6.917) ** 2 + (lng - 107.619) ** 2) / 1e-6), 1)
+    return round(700 + (lat + 6.92) * 5000 + (lng - 107.6) * 2000 + 25 * math.exp(-((lat + 6.917) ** 2 + (lng - 107.619) ** 2) / 1e-6), 1)
 
 
 class Handler(BaseHTTPRequestHandler):

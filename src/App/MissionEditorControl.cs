@@ -19,6 +19,7 @@ public class MissionEditorControl : UserControl
     private const string TileCacheHost = "tilecache.dalriria.local";
     private const double LegalHeightMeters = 120;
     private const int OfflineMinZoom = 13, OfflineMaxZoom = 19, OfflineTileCap = 3000;
+    private const double MinGroundClearanceMeters = 20, FlatGroundMeters = 5, FarTakeoffMeters = 500;
     private static readonly HttpClient s_tileClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     private readonly SupabaseSession? _session;
@@ -40,11 +41,20 @@ public class MissionEditorControl : UserControl
     private int _orbitRings = 3;
     private double _flightAngle, _gimbalPitch = -90;
     private int _signalLost, _finishAction;
+    private bool _terrainFollowing;
 
     // What the editor made or opened.
     private GridMissionResult? _result;
     private MissionConfig? _wpmlMission;
     private int _step = 1;
+
+    // Ground elevation of the takeoff point and of every waypoint of _result (metres above sea level).
+    private enum Elevation { None, Loading, Loaded, Failed }
+    private Elevation _elevation;
+    private double _takeoffGround;
+    private double[] _ground = [];
+    private string _elevationError = "";
+    private int _elevationRequest;
 
     private readonly WebView2 _webView = new() { Dock = DockStyle.Fill };
     private readonly Label _statusLabel = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
@@ -422,6 +432,7 @@ public class MissionEditorControl : UserControl
             if (_survey3D == Survey3DMode.None)
                 AddToggle("sidebar.field_crosshatch", "editor.crosshatch_sub", _crosshatch, on => { if (on && !ProAllowed()) return false; _crosshatch = on; Regenerate(); return true; });
         }
+        AddToggle("sidebar.field_terrain_following", "editor.terrain_sub", _terrainFollowing, on => { if (on && !ProAllowed()) return false; _terrainFollowing = on; UpdateHud(); return true; });
 
         AddCaption(Localization.T("editor.advanced"));
         AddNumber("editor.flight_angle", 0, 359, _flightAngle, "°", v => { _flightAngle = v; Regenerate(); });
@@ -475,9 +486,10 @@ public class MissionEditorControl : UserControl
             {
                 var first = GeoMath.ProjectToPlanar(_result.Waypoints[0], takeoff);
                 double distance = GeoMath.Distance(first, new PlanarPoint(0, 0));
-                AddCheck(distance < 500, distance < 500 ? "editor.check_takeoff_ok" : "editor.check_takeoff_far", Localization.T("editor.check_takeoff_detail", distance.ToString("0", inv)));
+                AddCheck(distance < FarTakeoffMeters, distance < FarTakeoffMeters ? "editor.check_takeoff_ok" : "editor.check_takeoff_far", Localization.T("editor.check_takeoff_detail", distance.ToString("0", inv)));
             }
-            else AddCheck(false, "editor.check_takeoff_unset", "editor.check_takeoff_unset_detail");
+            else AddCheck(false, "editor.check_takeoff_unset", _terrainFollowing ? "editor.check_takeoff_unset_terrain" : "editor.check_takeoff_unset_detail");
+            AddGroundChecks();
             if (_survey3D == Survey3DMode.Area)
             {
                 double margin = GridMissionPlanner.ObliqueMarginMeters(_altitude, _obliquePitch);
@@ -491,6 +503,67 @@ public class MissionEditorControl : UserControl
         }
         AddCheck(true, "editor.check_format", Localization.T("editor.check_format_detail", config.Waypoints.Count));
         AddCheck(false, "editor.check_ratio", "editor.check_ratio_detail");
+    }
+
+    /// <summary>Step 4's terrain and ground rows, from the fetched elevations.</summary>
+    private void AddGroundChecks()
+    {
+        var inv = CultureInfo.InvariantCulture;
+        if (_terrainFollowing)
+        {
+            if (_elevation == Elevation.Loaded) AddCheck(true, "editor.check_terrain_on", Localization.T("editor.check_terrain_on_detail", _altitude.ToString("0", inv)));
+            else if (_elevation == Elevation.Failed) AddCheck(false, "editor.check_terrain_failed", _elevationError);
+            else AddCheck(false, "editor.check_terrain_pending", "editor.check_terrain_pending_detail");
+        }
+        else AddCheck(true, "editor.check_terrain_off", "editor.check_terrain_off_detail");
+        if (_takeoffPoint == null) return;
+
+        if (_elevation == Elevation.Loading) AddCheck(false, "editor.check_ground_pending", "editor.check_ground_pending_detail");
+        else if (_elevation == Elevation.Failed) AddCheck(false, "editor.check_ground_failed", _elevationError);
+        else if (_elevation == Elevation.Loaded && GroundCheck() is var (rise, clearance, below))
+        {
+            if (!_terrainFollowing)
+            {
+                if (clearance < MinGroundClearanceMeters) AddCheck(false, "editor.check_ground_danger", Localization.T("editor.check_ground_danger_detail", rise.ToString("0", inv), clearance.ToString("0", inv)));
+                else if (rise <= FlatGroundMeters) AddCheck(true, "editor.check_ground_flat", Localization.T("editor.check_ground_flat_detail", Math.Max(0, rise).ToString("0", inv)));
+                else AddCheck(true, Localization.T("editor.check_ground_rise", rise.ToString("0", inv)), Localization.T("editor.check_ground_rise_detail", clearance.ToString("0", inv)));
+            }
+            if (below > 1) AddCheck(false, "editor.check_below_takeoff", Localization.T("editor.check_below_takeoff_detail", below.ToString("0", inv)));
+        }
+    }
+
+    /// <summary>How far the ground rises above takeoff, the lowest clearance of the route as exported, and how far the ground falls below takeoff.</summary>
+    private (double Rise, double Clearance, double Below) GroundCheck()
+    {
+        var waypoints = BuildMissionConfig().Waypoints;
+        var relative = _ground.Select(g => g - _takeoffGround).ToArray();
+        return (relative.Max(), waypoints.Select((w, i) => w.Altitude - relative[i]).Min(), -relative.Min());
+    }
+
+    /// <summary>Fetches the ground elevation of the takeoff point and every waypoint of the generated route.</summary>
+    private async void FetchElevations()
+    {
+        int request = ++_elevationRequest;
+        _elevation = Elevation.None;
+        if (_takeoffPoint is not GeoPoint takeoff || _result == null) return;
+        _elevation = Elevation.Loading;
+        SetStatus(Localization.T("status.fetching_elevation"));
+        var points = new[] { (takeoff.Latitude, takeoff.Longitude) }.Concat(_result.Waypoints.Select(p => (p.Latitude, p.Longitude))).ToList();
+        try
+        {
+            var elevations = await ElevationService.GetElevationsAsync(points);
+            if (request != _elevationRequest) return;
+            (_takeoffGround, _ground, _elevation) = (elevations[0], elevations.Skip(1).ToArray(), Elevation.Loaded);
+            SetStatus(Localization.T("status.mission_generated"));
+        }
+        catch (ElevationLookupException ex)
+        {
+            if (request != _elevationRequest) return;
+            (_elevation, _elevationError) = (Elevation.Failed, ex.Message);
+            SetStatus(Localization.T("status.elevation_failed") + " " + ex.Message);
+        }
+        UpdateHud();
+        if (_step == 4) GoToStep(4);
     }
 
     private void AddCheck(bool ok, string titleKeyOrText, string detailKeyOrText)
@@ -630,6 +703,7 @@ public class MissionEditorControl : UserControl
         UpdateHud();
         if (_step == 4) GoToStep(4);
         SetStatus(Localization.T("status.mission_generated"));
+        FetchElevations();
     }
 
     /// <summary>Settings changed: generate again when there is an area to plan.</summary>
@@ -669,7 +743,7 @@ public class MissionEditorControl : UserControl
             Waypoints = _result.Waypoints.Select((p, i) => new Waypoint
             {
                 Index = i, Latitude = p.Latitude, Longitude = p.Longitude, Speed = _speed,
-                Altitude = _result.Altitudes?[i] ?? _altitude,
+                Altitude = (_result.Altitudes?[i] ?? _altitude) + (_terrainFollowing && _elevation == Elevation.Loaded ? _ground[i] - _takeoffGround : 0),
                 GimbalPitch = _result.GimbalPitches?[i],
                 Heading = _result.Headings?[i] ?? 0,
                 FaceHeading = _result.Headings != null,
@@ -702,6 +776,20 @@ public class MissionEditorControl : UserControl
             ShowMessage(Localization.T("error.no_mission_to_export_msg"), Localization.T("error.no_mission_title"), MessageBoxButtons.OK);
             return;
         }
+        string? blocked = !_terrainFollowing || _result == null ? null
+            : _takeoffPoint == null ? Localization.T("error.terrain_needs_takeoff_msg")
+            : _elevation == Elevation.Loading ? Localization.T("error.terrain_pending_msg")
+            : _elevation == Elevation.Failed ? Localization.T("error.elevation_fetch_failed_msg", _elevationError)
+            : _elevation != Elevation.Loaded ? Localization.T("error.terrain_missing_msg") : null;
+        if (blocked != null)
+        {
+            ShowMessage(blocked, Localization.T("error.export_blocked_title"), MessageBoxButtons.OK);
+            return;
+        }
+        if (!_terrainFollowing && _result != null && _takeoffPoint != null && _elevation == Elevation.Loaded && GroundCheck() is var (rise, clearance, _) && clearance < MinGroundClearanceMeters
+            && ShowMessage(Localization.T("error.ground_too_close_msg", rise.ToString("0", CultureInfo.InvariantCulture), clearance.ToString("0", CultureInfo.InvariantCulture)),
+                Localization.T("error.export_blocked_title"), MessageBoxButtons.OKCancel) != DialogResult.OK)
+            return;
         var config = BuildMissionConfig();
         if (config.MaxAltitude > LegalHeightMeters && ShowMessage(Localization.T("error.above_legal_height_msg", config.MaxAltitude.ToString("0", CultureInfo.InvariantCulture), LegalHeightMeters),
                 Localization.T("error.above_legal_height_title"), MessageBoxButtons.YesNo) != DialogResult.Yes)
@@ -792,7 +880,7 @@ public class MissionEditorControl : UserControl
             DroneName = _wpmlMission?.DroneName ?? _drone.Name,
             SurveyPolygon = _surveyPolygon.Select(Dto).ToList(),
             AltitudeMeters = _altitude, FrontOverlapPercent = _frontOverlap, SideOverlapPercent = _sideOverlap, SpeedMetersPerSecond = _speed,
-            Crosshatch = _crosshatch, PathType = _pathType.ToString(),
+            Crosshatch = _crosshatch, PathType = _pathType.ToString(), TerrainFollowing = _terrainFollowing,
             ObliquePitch = _obliquePitch, IncludeNadir = _includeNadir, ObjectHeightMeters = _objectHeight, OrbitDistanceMeters = _orbitDistance, OrbitRings = _orbitRings,
             Survey3D = _survey3D == Survey3DMode.None ? null : _survey3D.ToString(),
             Takeoff = _takeoffPoint is GeoPoint t ? Dto(t) : null,
@@ -814,6 +902,7 @@ public class MissionEditorControl : UserControl
         if (mission.SideOverlapPercent > 0) _sideOverlap = mission.SideOverlapPercent;
         _pathType = Enum.TryParse<WaypointPathType>(mission.PathType, out var pathType) ? pathType : WaypointPathType.Full;
         _crosshatch = mission.Crosshatch;
+        _terrainFollowing = mission.TerrainFollowing;
         _survey3D = Enum.TryParse<Survey3DMode>(mission.Survey3D, out var mode) ? mode : Survey3DMode.None;
         (_obliquePitch, _includeNadir, _objectHeight, _orbitDistance, _orbitRings) = (mission.ObliquePitch, mission.IncludeNadir, mission.ObjectHeightMeters, mission.OrbitDistanceMeters, mission.OrbitRings);
         if (mission.MissionType == "Wpml")
@@ -831,6 +920,7 @@ public class MissionEditorControl : UserControl
             try { _result = GridMissionPlanner.Generate(_surveyPolygon, BuildOptions()); }
             catch (ArgumentException) { _result = null; }
             UpdateHud();
+            FetchElevations();
         }
     }
 
