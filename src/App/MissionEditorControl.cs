@@ -55,6 +55,7 @@ public class MissionEditorControl : UserControl
     private double[] _ground = [];
     private string _elevationError = "";
     private int _elevationRequest;
+    private GeoPoint? _resumePoint;
 
     private readonly WebView2 _webView = new() { Dock = DockStyle.Fill };
     private readonly Label _statusLabel = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
@@ -235,6 +236,9 @@ public class MissionEditorControl : UserControl
                 SetStatus(Localization.T("status.takeoff_set"));
                 UpdateTakeoffCard();
                 Regenerate();
+                break;
+            case "resumePoint":
+                SetResumePoint(new GeoPoint(root.GetProperty("lat").GetDouble(), root.GetProperty("lng").GetDouble()));
                 break;
             case "locateError":
                 ShowMessage(Localization.T("error.location_unavailable_msg", root.GetProperty("message").GetString() ?? ""), Localization.T("error.location_unavailable_title"), MessageBoxButtons.OK);
@@ -474,6 +478,8 @@ public class MissionEditorControl : UserControl
         if (config == null)
         {
             AddCheck(false, "editor.check_none", "editor.check_none_detail");
+            AddCaption(Localization.T("editor.resume_title"));
+            AddNote(Localization.T("editor.resume_no_route"));
             return;
         }
         double maxAltitude = config.MaxAltitude;
@@ -503,6 +509,121 @@ public class MissionEditorControl : UserControl
         }
         AddCheck(true, "editor.check_format", Localization.T("editor.check_format_detail", config.Waypoints.Count));
         AddCheck(false, "editor.check_ratio", "editor.check_ratio_detail");
+        BuildResumeSection(config);
+    }
+
+    // ---------------------------------------------------------------- resume after a battery swap
+
+    private void BuildResumeSection(MissionConfig config)
+    {
+        AddCaption(Localization.T("editor.resume_title"));
+        AddCard(CardVariant.Action, "photo", Localization.T("editor.resume_from_photo"), Localization.T("editor.resume_from_photo_sub"), false, PickResumePhotos, Theme.S(68));
+        AddCard(CardVariant.Action, "takeoff", Localization.T("editor.resume_from_map"), Localization.T("editor.resume_from_map_sub"), false,
+            () => { if (ProAllowed()) PostToMap(new { type = "pickResume" }); }, Theme.S(68));
+        if (ResumePlan() is not ResumePlan plan)
+        {
+            AddNote(Localization.T("editor.resume_none"));
+            return;
+        }
+        if (plan.Finished)
+        {
+            AddNote(Localization.T("editor.resume_finished", config.Waypoints.Count));
+        }
+        else
+        {
+            var duration = TimeSpan.FromSeconds(plan.RemainingMeters / Math.Max(config.Speed, 0.1));
+            int batteries = Math.Max(1, (int)Math.Ceiling(duration.TotalMinutes / (Math.Max(_drone.TypicalBatteryMinutes, 1) * (1 - GridMissionPlanner.BatteryReserveFraction))));
+            AddNote(Localization.T("editor.resume_status", plan.StopIndex + 1, config.Waypoints.Count, Math.Round(plan.DoneFraction * 100)) + "\n"
+                + Localization.T("editor.resume_rest", plan.Remaining.Count, FormatDuration(duration), batteries));
+            AddNote(Localization.T("editor.resume_opt_djifly", plan.StopIndex + 1));
+            AddNote(Localization.T("editor.resume_opt_export"));
+        }
+        var buttons = new FlowLayoutPanel { BackColor = Theme.Surface, WrapContents = false };
+        foreach (var (key, style, action) in new (string, PillStyle, Action)[] { ("editor.resume_export", PillStyle.Navy, ExportFollowUp), ("editor.resume_clear", PillStyle.Ghost, () => SetResumePoint(null)) })
+        {
+            var button = new PillButton { Text = Localization.T(key), Style = style, Radius = 10, Height = Theme.S(38), Font = Theme.BodySemibold(9f) };
+            button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Theme.S(24);
+            button.Click += (s, e) => action();
+            buttons.Controls.Add(button);
+        }
+        AddToContent(buttons, Theme.S(44));
+    }
+
+    /// <summary>The resume plan for the marked point on the current route, or null when nothing is marked or there is no route.</summary>
+    private ResumePlan? ResumePlan() =>
+        _resumePoint is GeoPoint point && (_result != null || _wpmlMission != null) ? ResumePlanner.Build(BuildMissionConfig().Waypoints, point) : null;
+
+    private void SetResumePoint(GeoPoint? point)
+    {
+        _resumePoint = point;
+        var plan = ResumePlan();
+        PostToMap(new { type = "donePath", points = plan?.DonePath.Select(p => new { lat = p.Latitude, lng = p.Longitude }).ToArray() ?? [], stop = plan == null ? null : new { lat = plan.StartPoint.Latitude, lng = plan.StartPoint.Longitude } });
+        if (plan != null) SetStatus(plan.Finished ? Localization.T("status.resume_finished") : Localization.T("status.resume_set", plan.StopIndex + 1));
+        GoToStep(4);
+    }
+
+    private void PickResumePhotos()
+    {
+        if (!ProAllowed()) return;
+        using var dialog = new OpenFileDialog { Filter = "JPG (*.jpg;*.jpeg)|*.jpg;*.jpeg", Multiselect = true, Title = Localization.T("editor.resume_photo_dialog") };
+        if (dialog.ShowDialog(FindForm()) == DialogResult.OK) ResumeFromPhotos(dialog.FileNames);
+    }
+
+    /// <summary>Marks the position of the newest photo with a GPS position as the last photographed point.</summary>
+    internal void ResumeFromPhotos(IEnumerable<string> paths)
+    {
+        if (_result == null && _wpmlMission == null)
+        {
+            ShowMessage(Localization.T("editor.resume_no_route"), Localization.T("editor.resume_title"), MessageBoxButtons.OK);
+            return;
+        }
+        var newest = paths.Select(p => (Path: p, Position: ResumePlanner.ReadPhotoPosition(p, out var taken), Taken: taken))
+            .Where(p => p.Position != null).OrderByDescending(p => p.Taken).FirstOrDefault();
+        if (newest.Position is not GeoPoint position)
+        {
+            ShowMessage(Localization.T("error.resume_no_gps_msg"), Localization.T("editor.resume_title"), MessageBoxButtons.OK);
+            return;
+        }
+        SetResumePoint(position);
+        if (ResumePlan() is { Finished: false } plan) SetStatus(Localization.T("status.resume_from_photo", Path.GetFileName(newest.Path), plan.StopIndex + 1));
+    }
+
+    private void ExportFollowUp()
+    {
+        if (ResumePlan() is not { Finished: false })
+        {
+            ExportFollowUp(null);
+            return;
+        }
+        using var dialog = new SaveFileDialog { Filter = "DJI WPML (*.kmz)|*.kmz", FileName = Localization.T("editor.resume_file_name") };
+        if (dialog.ShowDialog(FindForm()) == DialogResult.OK) ExportFollowUp(dialog.FileName);
+    }
+
+    /// <summary>Writes a KMZ of the rest of the route, starting at the stop point.</summary>
+    internal void ExportFollowUp(string? path)
+    {
+        var plan = ResumePlan();
+        if (plan == null || plan.Finished)
+        {
+            ShowMessage(Localization.T(plan == null ? "error.resume_no_point_msg" : "error.resume_finished_msg"), Localization.T("editor.resume_title"), MessageBoxButtons.OK);
+            return;
+        }
+        if (path == null) return;
+        var route = BuildMissionConfig();
+        var config = new MissionConfig
+        {
+            Name = route.Name + " " + Localization.T("editor.resume_suffix"), DroneName = route.DroneName, Altitude = route.Altitude, Speed = route.Speed,
+            Heading = route.Heading, GimbalPitch = route.GimbalPitch, PathType = route.PathType, PhotoSpacingMeters = route.PhotoSpacingMeters, Waypoints = plan.Remaining,
+        };
+        try
+        {
+            WpmlExporter.Export(config, path, _result != null ? BuildExportOptions() : null);
+            SetStatus(Localization.T("status.resume_exported_to", path));
+        }
+        catch (Exception ex)
+        {
+            ShowMessage(Localization.T("error.export_failed_msg", ex.Message), Localization.T("error.export_failed_title"), MessageBoxButtons.OK);
+        }
     }
 
     /// <summary>Step 4's terrain and ground rows, from the fetched elevations.</summary>
@@ -885,7 +1006,7 @@ public class MissionEditorControl : UserControl
             Survey3D = _survey3D == Survey3DMode.None ? null : _survey3D.ToString(),
             Takeoff = _takeoffPoint is GeoPoint t ? Dto(t) : null,
             Waypoints = _wpmlMission?.Waypoints.Select(w => new WaypointDto { Index = w.Index, Latitude = w.Latitude, Longitude = w.Longitude, Altitude = w.Altitude, Speed = w.Speed, Heading = w.Heading }).ToList() ?? new(),
-            ResumePoint = _mission?.ResumePoint,
+            ResumePoint = _resumePoint is GeoPoint r ? Dto(r) : null,
         };
     }
 
@@ -896,6 +1017,7 @@ public class MissionEditorControl : UserControl
         _drone = DroneCatalog.All.FirstOrDefault(d => d.Name == mission.DroneName) ?? _drone;
         _surveyPolygon = mission.SurveyPolygon.Select(p => new GeoPoint(p.Lat, p.Lng)).ToList();
         _takeoffPoint = mission.Takeoff is GeoPointDto t ? new GeoPoint(t.Lat, t.Lng) : null;
+        _resumePoint = mission.ResumePoint is GeoPointDto r ? new GeoPoint(r.Lat, r.Lng) : null;
         if (mission.AltitudeMeters > 0) _altitude = mission.AltitudeMeters;
         if (mission.SpeedMetersPerSecond > 0) _speed = mission.SpeedMetersPerSecond;
         if (mission.FrontOverlapPercent > 0) _frontOverlap = mission.FrontOverlapPercent;
