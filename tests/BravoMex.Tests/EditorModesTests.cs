@@ -27,9 +27,11 @@ public class EditorModesTests
         StandIn.Call(editor, "GoToStep", 3);
         Content(editor).OfType<SegmentControl>().First().SelectedIndex = 1;
         Content(editor).OfType<SegmentControl>().First().SelectedIndex = 2;
-        var doubleGrid = Content(editor).OfType<CheckBox>().Single();
+        var doubleGrid = Content(editor).OfType<CheckBox>().First();
         doubleGrid.Checked = true;
-        Assert.Equal(3, messages.Count(m => m == Localization.T("error.pro_feature_required_msg")));
+        Content(editor).OfType<CheckBox>().Last().Checked = true; // Terrain Following
+        Assert.Equal(4, messages.Count(m => m == Localization.T("error.pro_feature_required_msg")));
+        Assert.False(StandIn.Private<bool>(editor, "_terrainFollowing"));
         Assert.Equal(Survey3DMode.None, StandIn.Private<Survey3DMode>(editor, "_survey3D"));
         Assert.False(StandIn.Private<bool>(editor, "_crosshatch"));
         Assert.False(doubleGrid.Checked);
