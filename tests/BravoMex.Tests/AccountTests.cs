@@ -8,6 +8,27 @@ public class AccountTests
     private static string SessionFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "session.dat");
 
     [Fact]
+    public void MissingOrBrokenSettings_LeaveSignInUnconfigured()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "supabase.local.json");
+        var saved = File.ReadAllText(file);
+        try
+        {
+            File.WriteAllText(file, "{ not json");
+            Assert.False(SupabaseCredentials.Load().IsConfigured);
+            File.Delete(file);
+            Assert.False(SupabaseCredentials.Load().IsConfigured);
+            Assert.Contains("FAILED: supabase.local.json", StandIn.RunProgram("--supabase-test"));
+            using var gate = new AuthGateForm();
+        }
+        finally
+        {
+            File.WriteAllText(file, saved);
+        }
+        Assert.True(SupabaseCredentials.Load().IsConfigured);
+    }
+
+    [Fact]
     public void SupabaseTest_SignsInThroughTheBrowser()
     {
         var output = StandIn.RunProgram("--supabase-test");

@@ -162,6 +162,56 @@ public class DashboardTests
         Assert.Equal(Localization.T("dashboard.pk3d_download"), StandIn.Private<PillButton>(form, "_pk3dButton").Text);
     }
 
+    [Fact]
+    public async Task UpdateCheck_UpToDate_Failed_AndANewerReleaseIsOfferedAndHandedToTheBrowser()
+    {
+        var answers = new List<string>();
+        var reply = DialogResult.No;
+        UpdateChecker.Show = (form, text, buttons, icon) => { answers.Add(text); return reply; };
+        var log = Path.GetTempFileName();
+        Environment.SetEnvironmentVariable("NORRIMEX_BROWSER_LOG", log);
+        _ = StandIn.BaseUrl; // the browser stand-in on PATH
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        using var form = new Form();
+        string rows = "[]";
+        using var server = new FakeServer(r => (200, rows));
+
+        await UpdateChecker.CheckManuallyAsync(form, server.Credentials);
+        await UpdateChecker.CheckManuallyAsync(form, new SupabaseCredentials { Url = "http://127.0.0.1:9", AnonKey = "k" });
+        Assert.Equal(new[] { Localization.T("update.up_to_date", "1.0.0"), Localization.T("update.check_failed") }, answers);
+
+        rows = "[{\"app\":\"norrimex-mapper\",\"version\":\"1.3.0\",\"url\":\"https://example.invalid/setup-1.3.0.exe\",\"notes\":[\"Lebih cepat\"],\"required\":true}]";
+        await UpdateChecker.CheckAndPromptAsync(form, server.Credentials);
+        Assert.StartsWith(Localization.T("update.message", "1.3.0", "1.0.0", Localization.T("update.whats_new") + "\n• Lebih cepat\n\n"), answers[2]);
+        Assert.EndsWith(Localization.T("update.required"), answers[2]);
+        Assert.Equal("", File.ReadAllText(log));
+
+        reply = DialogResult.Yes;
+        await UpdateChecker.CheckAndPromptAsync(form, server.Credentials);
+        for (int i = 0; i < 50 && File.ReadAllText(log) == ""; i++) Thread.Sleep(100);
+        Assert.Equal("https://example.invalid/setup-1.3.0.exe", File.ReadAllText(log).Trim());
+    }
+
+    [Fact]
+    public void PetaKeun3DHandlerRegistered_OffersToOpenIt()
+    {
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+        Directory.CreateDirectory(dir);
+        var desktop = Path.Combine(dir, "petakeun3d-test.desktop");
+        File.WriteAllText(desktop, "[Desktop Entry]\nType=Application\nExec=petakeun3d %u\nMimeType=x-scheme-handler/petakeun3d;\n");
+        try
+        {
+            Assert.True(PetaKeun3DLink.DesktopInstalled());
+            using var form = Open(LocalUser());
+            Assert.Equal(Localization.T("dashboard.pk3d_open"), StandIn.Private<PillButton>(form, "_pk3dButton").Text);
+        }
+        finally
+        {
+            File.Delete(desktop);
+        }
+        Assert.False(PetaKeun3DLink.DesktopInstalled());
+    }
+
     [Theory]
     [InlineData("1.2.0", true)]
     [InlineData("v1.0.1", true)]

@@ -18,6 +18,10 @@ public static class UpdateChecker
         public bool Required { get; set; }
     }
 
+    /// <summary>Every question and notice goes through here (a test may answer them).</summary>
+    internal static Func<Form, string, MessageBoxButtons, MessageBoxIcon, DialogResult> Show =
+        (form, text, buttons, icon) => MessageBox.Show(form, text, Localization.T(buttons == MessageBoxButtons.YesNo ? "update.title" : "update.check_title"), buttons, icon);
+
     public static Version CurrentVersion => typeof(UpdateChecker).Assembly.GetName().Version!;
 
     /// <summary>True when <paramref name="candidate"/> ("1.2.0" or "v1.2.0") is a newer version than <paramref name="current"/>; false when malformed.</summary>
@@ -56,11 +60,11 @@ public static class UpdateChecker
         }
         catch
         {
-            MessageBox.Show(form, Localization.T("update.check_failed"), Localization.T("update.check_title"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            Show(form, Localization.T("update.check_failed"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         if (release != null && IsNewer(release.Version, CurrentVersion)) Prompt(form, release);
-        else MessageBox.Show(form, Localization.T("update.up_to_date", CurrentVersion.ToString(3)), Localization.T("update.check_title"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+        else Show(form, Localization.T("update.up_to_date", CurrentVersion.ToString(3)), MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private static void Prompt(Form form, Release release)
@@ -68,7 +72,7 @@ public static class UpdateChecker
         var notes = release.Notes.Count == 0 ? "" : Localization.T("update.whats_new") + "\n" + string.Join("\n", release.Notes.Select(n => "• " + n)) + "\n\n";
         var message = Localization.T("update.message", release.Version, CurrentVersion.ToString(3), notes);
         if (release.Required) message += "\n\n" + Localization.T("update.required");
-        var answer = MessageBox.Show(form, message, Localization.T("update.title"), MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+        var answer = Show(form, message, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
         if (answer != DialogResult.Yes) return;
         Browser.Open(release.Url);
         if (release.Required) Application.Exit();
