@@ -276,7 +276,7 @@ public class MissionEditorControl : UserControl
         else
         {
             AddFooterButton("sidebar.btn_save_dashboard", PillStyle.Navy, () => _ = SaveToDashboardAsync());
-            AddFooterButton("editor.export", PillStyle.Coral, ExportKmz);
+            AddFooterButton("editor.export", PillStyle.Coral, () => ExportKmz());
         }
         if (_step > 1) AddFooterButton("editor.back", PillStyle.Ghost, () => GoToStep(_step - 1));
     }
@@ -879,23 +879,19 @@ public class MissionEditorControl : UserControl
         FinishAction = _finishAction switch { 1 => WpmlReference.FinishAction.NoAction, 2 => WpmlReference.FinishAction.AutoLand, 3 => WpmlReference.FinishAction.GotoFirstWaypoint, _ => WpmlReference.FinishAction.GoHome },
     };
 
-    private void ExportKmz()
+    /// <summary>Exports the mission to <paramref name="path"/> (asked for when null).</summary>
+    internal void ExportKmz(string? path = null)
     {
         if (_result == null && _wpmlMission == null)
         {
             ShowMessage(Localization.T("error.no_mission_to_export_msg"), Localization.T("error.no_mission_title"), MessageBoxButtons.OK);
             return;
         }
-        using var dialog = new SaveFileDialog { Filter = "DJI WPML (*.kmz)|*.kmz", FileName = (_mission?.Name ?? "mission") + ".kmz" };
-        if (dialog.ShowDialog(FindForm()) == DialogResult.OK) ExportKmz(dialog.FileName);
-    }
-
-    internal void ExportKmz(string path)
-    {
-        if (_result == null && _wpmlMission == null)
+        if (path == null)
         {
-            ShowMessage(Localization.T("error.no_mission_to_export_msg"), Localization.T("error.no_mission_title"), MessageBoxButtons.OK);
-            return;
+            using var dialog = new SaveFileDialog { Filter = "DJI WPML (*.kmz)|*.kmz", FileName = (_mission?.Name ?? "mission") + ".kmz" };
+            if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
+            path = dialog.FileName;
         }
         string? blocked = !_terrainFollowing || _result == null ? null
             : _takeoffPoint == null ? Localization.T("error.terrain_needs_takeoff_msg")
@@ -928,7 +924,8 @@ public class MissionEditorControl : UserControl
 
     // ---------------------------------------------------------------- save / open
 
-    private async Task SaveToDashboardAsync()
+    /// <summary>Saves under <paramref name="name"/> (asked for when null). A new mission of a user who is not PRO first spends the trial.</summary>
+    internal async Task SaveToDashboardAsync(string? name = null)
     {
         if (_session?.User == null)
         {
@@ -940,23 +937,11 @@ public class MissionEditorControl : UserControl
             ShowMessage(Localization.T("error.no_mission_to_save_msg"), Localization.T("error.no_mission_title"), MessageBoxButtons.OK);
             return;
         }
-        using var dialog = new SaveMissionForm(_mission?.Name ?? Localization.T("editor.new_mission"));
-        if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
-        await SaveToDashboardAsync(dialog.MissionName);
-    }
-
-    /// <summary>Saves under <paramref name="name"/>. A new mission of a user who is not PRO first spends the trial.</summary>
-    internal async Task SaveToDashboardAsync(string name)
-    {
-        if (_session?.User == null)
+        if (name == null)
         {
-            ShowMessage(Localization.T("error.not_logged_in_msg"), Localization.T("error.not_logged_in_title"), MessageBoxButtons.OK);
-            return;
-        }
-        if (_result == null && _wpmlMission == null)
-        {
-            ShowMessage(Localization.T("error.no_mission_to_save_msg"), Localization.T("error.no_mission_title"), MessageBoxButtons.OK);
-            return;
+            using var dialog = new SaveMissionForm(_mission?.Name ?? Localization.T("editor.new_mission"));
+            if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
+            name = dialog.MissionName;
         }
         if (_mission == null)
         {

@@ -124,6 +124,20 @@ public class AccountTests
         Assert.Contains("SUCCESS", output);
         Assert.Contains("Image URL: " + StandIn.BaseUrl + "/images/", output);
         Assert.Contains("FAILED: Prompt tidak boleh kosong.", StandIn.RunProgram("--higgsfield-test", ""));
+
+        var file = Path.Combine(AppContext.BaseDirectory, "higgsfield.local.json");
+        var saved = File.ReadAllText(file);
+        try
+        {
+            File.WriteAllText(file, "{\"apiKeyId\":\"made-up\",\"apiKeySecret\":\"wrong\"}");
+            Assert.Contains("FAILED: Higgsfield menolak permintaan (401): {\"detail\": \"Invalid API key\"}", StandIn.RunProgram("--higgsfield-test", "a drone icon"));
+            File.Delete(file);
+            Assert.Contains("FAILED: higgsfield.local.json belum diisi", StandIn.RunProgram("--higgsfield-test", "a drone icon"));
+        }
+        finally
+        {
+            File.WriteAllText(file, saved);
+        }
     }
 
     [Theory]

@@ -78,8 +78,7 @@ public class EditorModesTests
         Assert.All(placemarks, p => Assert.Equal("1", Value(p, "waypointHeadingAngleEnable")));
         Assert.Equal(GridMissionPlanner.OrbitPhotosPerRing, placemarks.Select(p => Value(p, "waypointHeadingAngle")).Distinct().Count());
 
-        var save = (Task)typeof(MissionEditorControl).GetMethod("SaveToDashboardAsync", Flags, null, new[] { typeof(string) }, null)!.Invoke(editor, new object[] { "Tower" })!;
-        save.GetAwaiter().GetResult();
+        editor.SaveToDashboardAsync("Tower").GetAwaiter().GetResult();
         var saved = MissionHistoryStore.LoadAll(user).Single();
         Assert.Equal("Orbit", saved.Survey3D);
         var (reopened, _) = EditorTests.NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, saved);
