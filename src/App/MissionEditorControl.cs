@@ -20,7 +20,6 @@ public class MissionEditorControl : UserControl
     private const double LegalHeightMeters = 120;
     private const int OfflineMinZoom = 13, OfflineMaxZoom = 19, OfflineTileCap = 3000;
     private const double MinGroundClearanceMeters = 20, FlatGroundMeters = 5, FarTakeoffMeters = 500;
-    private static readonly HttpClient s_tileClient = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     private readonly SupabaseSession? _session;
     private readonly SupabaseCredentials _credentials = SupabaseCredentials.Load();
@@ -457,17 +456,14 @@ public class MissionEditorControl : UserControl
         AddToContent(row, Theme.S(32));
     }
 
+    /// <summary>The rings of the generated orbit (one altitude and gimbal pitch per ring, as the planner chose them).</summary>
     private string OrbitSummary()
     {
-        if (_surveyPolygon.Count < 3) return Localization.T("editor.orbit_summary_none");
-        var (planar, _) = GeoMath.ToPlanar(_surveyPolygon);
-        var center = new PlanarPoint(planar.Average(p => p.X), planar.Average(p => p.Y));
-        double radius = planar.Max(p => GeoMath.Distance(p, center)) + Math.Max(_orbitDistance, 5);
-        var rings = GridMissionPlanner.OrbitRingAltitudes(_objectHeight, radius, _orbitRings);
+        if (_result?.Altitudes is not { } altitudes || _result.GimbalPitches is not { } pitches) return Localization.T("editor.orbit_summary_none");
         var inv = CultureInfo.InvariantCulture;
-        return Localization.T("editor.orbit_summary", string.Join(" / ", rings.Select(r => r.ToString("0", inv))),
-            rings.Length * GridMissionPlanner.OrbitPhotosPerRing,
-            string.Join(" / ", rings.Select(r => GridMissionPlanner.OrbitGimbalPitch(r, _objectHeight, radius).ToString("0", inv) + "°")));
+        var rings = Enumerable.Range(0, altitudes.Length / GridMissionPlanner.OrbitPhotosPerRing).Select(r => r * GridMissionPlanner.OrbitPhotosPerRing).ToList();
+        return Localization.T("editor.orbit_summary", string.Join(" / ", rings.Select(i => altitudes[i].ToString("0", inv))),
+            altitudes.Length, string.Join(" / ", rings.Select(i => pitches[i].ToString("0", inv) + "°")));
     }
 
     private void BuildReviewStep()
@@ -615,15 +611,7 @@ public class MissionEditorControl : UserControl
             Name = route.Name + " " + Localization.T("editor.resume_suffix"), DroneName = route.DroneName, Altitude = route.Altitude, Speed = route.Speed,
             Heading = route.Heading, GimbalPitch = route.GimbalPitch, PathType = route.PathType, PhotoSpacingMeters = route.PhotoSpacingMeters, Waypoints = plan.Remaining,
         };
-        try
-        {
-            WpmlExporter.Export(config, path, _result != null ? BuildExportOptions() : null);
-            SetStatus(Localization.T("status.resume_exported_to", path));
-        }
-        catch (Exception ex)
-        {
-            ShowMessage(Localization.T("error.export_failed_msg", ex.Message), Localization.T("error.export_failed_title"), MessageBoxButtons.OK);
-        }
+        WriteKmz(config, path, "status.resume_exported_to");
     }
 
     /// <summary>Step 4's terrain and ground rows, from the fetched elevations.</summary>
@@ -911,10 +899,16 @@ public class MissionEditorControl : UserControl
         if (config.MaxAltitude > LegalHeightMeters && ShowMessage(Localization.T("error.above_legal_height_msg", config.MaxAltitude.ToString("0", CultureInfo.InvariantCulture), LegalHeightMeters),
                 Localization.T("error.above_legal_height_title"), MessageBoxButtons.YesNo) != DialogResult.Yes)
             return;
+        WriteKmz(config, path, "status.exported_to");
+    }
+
+    /// <summary>Writes <paramref name="config"/> as a DJI WPML .kmz with the steps' export options; a failure shows its message.</summary>
+    private void WriteKmz(MissionConfig config, string path, string doneStatusKey)
+    {
         try
         {
             WpmlExporter.Export(config, path, _result != null ? BuildExportOptions() : null);
-            SetStatus(Localization.T("status.exported_to", path));
+            SetStatus(Localization.T(doneStatusKey, path));
         }
         catch (Exception ex)
         {
@@ -1058,7 +1052,7 @@ public class MissionEditorControl : UserControl
             {
                 try
                 {
-                    var bytes = await s_tileClient.GetByteArrayAsync(MissionThumbnails.TileAddress(z, x, y));
+                    var bytes = await MissionThumbnails.FetchTileAsync(z, x, y);
                     Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                     File.WriteAllBytes(file, bytes);
                 }

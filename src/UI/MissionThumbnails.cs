@@ -15,7 +15,7 @@ public static class MissionThumbnails
     public const int TileSize = 256;
     private const int ImageWidth = 600, ImageHeight = 280, MaxZoom = 18;
 
-    private static readonly HttpClient s_httpClient = new() { Timeout = TimeSpan.FromSeconds(15) };
+    private static readonly HttpClient s_httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly Dictionary<string, Task<Image?>> s_cache = new();
 
     /// <summary>The stitched image's window on the world map at one zoom, in global pixels.</summary>
@@ -55,8 +55,9 @@ public static class MissionThumbnails
                 yield return (x, y);
     }
 
-    public static string TileAddress(int zoom, int x, int y) =>
-        TileUrl.Replace("{z}", zoom.ToString()).Replace("{x}", x.ToString()).Replace("{y}", y.ToString());
+    /// <summary>One satellite tile's bytes from the tile server.</summary>
+    public static Task<byte[]> FetchTileAsync(int zoom, int x, int y) =>
+        s_httpClient.GetByteArrayAsync(TileUrl.Replace("{z}", zoom.ToString()).Replace("{x}", x.ToString()).Replace("{y}", y.ToString()));
 
     /// <summary>The survey polygon, or a WPML mission's waypoints, as (lat, lng).</summary>
     public static List<(double, double)> Points(MissionRecord mission) => mission.MissionType == "Wpml"
@@ -104,7 +105,7 @@ public static class MissionThumbnails
             for (int x = x0; x <= x1; x++)
                 for (int y = y0; y <= y1; y++)
                 {
-                    var bytes = await s_httpClient.GetByteArrayAsync(TileAddress(view.Zoom, x, y));
+                    var bytes = await FetchTileAsync(view.Zoom, x, y);
                     using var tile = Image.FromStream(new MemoryStream(bytes));
                     g.DrawImage(tile, (float)(x * TileSize - view.Left), (float)(y * TileSize - view.Top), TileSize, TileSize);
                 }

@@ -27,10 +27,13 @@ public static class UpdateChecker
     /// <summary>True when <paramref name="candidate"/> ("1.2.0" or "v1.2.0") is a newer version than <paramref name="current"/>; false when malformed.</summary>
     public static bool IsNewer(string? candidate, Version current)
     {
-        if (!System.Version.TryParse((candidate ?? "").Trim().TrimStart('v', 'V'), out var parsed)) return false;
+        if (Parse(candidate) is not Version parsed) return false;
         static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         return Full(parsed) > Full(current);
     }
+
+    /// <summary>"1.2.0" or "v1.2.0" as a version; null when malformed.</summary>
+    private static Version? Parse(string? text) => System.Version.TryParse((text ?? "").Trim().TrimStart('v', 'V'), out var parsed) ? parsed : null;
 
     public static async Task<Release?> FetchPetaKeun3DAsync(SupabaseCredentials credentials)
     {
@@ -95,8 +98,8 @@ public static class UpdateChecker
                 Notes = row.TryGetProperty("notes", out var notes) && notes.ValueKind == JsonValueKind.Array ? notes.EnumerateArray().Select(n => n.GetString() ?? "").ToList() : new(),
                 Required = row.TryGetProperty("required", out var required) && required.ValueKind == JsonValueKind.True,
             })
-            .Where(r => System.Version.TryParse(r.Version.TrimStart('v', 'V'), out _))
-            .OrderByDescending(r => System.Version.Parse(r.Version.TrimStart('v', 'V')))
+            .Where(r => Parse(r.Version) != null)
+            .OrderByDescending(r => Parse(r.Version))
             .FirstOrDefault();
     }
 }
