@@ -223,6 +223,7 @@ public class MissionEditorControl : UserControl
                 if (_surveyPolygon.Count > 0) PostToMap(new { type = "loadPolygon", points = _surveyPolygon.Select(p => new { lat = p.Latitude, lng = p.Longitude }) });
                 if (_takeoffPoint is GeoPoint t) PostToMap(new { type = "setTakeoff", lat = t.Latitude, lng = t.Longitude });
                 DrawRoute();
+                DrawResumePoint();
                 break;
             case "polygon":
                 _surveyPolygon = root.GetProperty("points").EnumerateArray().Select(p => new GeoPoint(p.GetProperty("lat").GetDouble(), p.GetProperty("lng").GetDouble())).ToList();
@@ -283,7 +284,7 @@ public class MissionEditorControl : UserControl
     private void AddFooterButton(string key, PillStyle style, Action action)
     {
         var button = new PillButton { Text = Localization.T(key), Style = style, Radius = 10, Height = Theme.S(40), Font = Theme.BodySemibold(9f) };
-        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Theme.S(24);
+        button.Width = TextRenderer.MeasureText(button.Text, button.Font).Width + Theme.S(16);
         button.Click += (s, e) => action();
         _footer.Controls.Add(button);
     }
@@ -327,7 +328,8 @@ public class MissionEditorControl : UserControl
     private void AddNumber(string key, double min, double max, double value, string unit, Action<double> changed)
     {
         var row = new Panel { BackColor = Theme.Surface };
-        row.Controls.Add(new Label { Text = Localization.T(key) + " (" + unit + ")", AutoSize = true, Location = new Point(0, Theme.S(6)), ForeColor = Theme.Navy });
+        var label = Localization.T(key);
+        row.Controls.Add(new Label { Text = label.Contains("(" + unit) ? label : label + " (" + unit + ")", AutoSize = true, Location = new Point(0, Theme.S(6)), ForeColor = Theme.Navy });
         var box = new NumericUpDown { Minimum = (decimal)min, Maximum = (decimal)max, Value = (decimal)Math.Max(min, Math.Min(max, value)), DecimalPlaces = 0, Width = Theme.S(100), Location = new Point(ContentWidth - Theme.S(104), Theme.S(2)) };
         box.ValueChanged += (s, e) => changed((double)box.Value);
         row.Controls.Add(box);
@@ -552,10 +554,17 @@ public class MissionEditorControl : UserControl
     private void SetResumePoint(GeoPoint? point)
     {
         _resumePoint = point;
-        var plan = ResumePlan();
-        PostToMap(new { type = "donePath", points = plan?.DonePath.Select(p => new { lat = p.Latitude, lng = p.Longitude }).ToArray() ?? [], stop = plan == null ? null : new { lat = plan.StartPoint.Latitude, lng = plan.StartPoint.Longitude } });
+        var plan = DrawResumePoint();
         if (plan != null) SetStatus(plan.Finished ? Localization.T("status.resume_finished") : Localization.T("status.resume_set", plan.StopIndex + 1));
         GoToStep(4);
+    }
+
+    /// <summary>Shows the marked point's done path and stop on the map (nothing when there is no plan).</summary>
+    private ResumePlan? DrawResumePoint()
+    {
+        var plan = ResumePlan();
+        PostToMap(new { type = "donePath", points = plan?.DonePath.Select(p => new { lat = p.Latitude, lng = p.Longitude }).ToArray() ?? [], stop = plan == null ? null : new { lat = plan.StartPoint.Latitude, lng = plan.StartPoint.Longitude } });
+        return plan;
     }
 
     private void PickResumePhotos()
@@ -704,6 +713,7 @@ public class MissionEditorControl : UserControl
         _surveyPolygon = new List<GeoPoint>();
         _result = null;
         _wpmlMission = null;
+        _resumePoint = null;
         PostToMap(new { type = "clear" });
         UpdateHud();
         GoToStep(_step);

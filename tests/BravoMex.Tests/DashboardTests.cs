@@ -163,7 +163,7 @@ public class DashboardTests
     }
 
     [Fact]
-    public async Task UpdateCheck_UpToDate_Failed_AndANewerReleaseIsOfferedAndHandedToTheBrowser()
+    public async Task UpdateCheck_UpToDate_Failed_AndANewerReleaseIsOfferedAndHandedToTheBrowser_ARequiredOneClosesTheProgram()
     {
         var answers = new List<string>();
         var reply = DialogResult.No;
@@ -181,7 +181,9 @@ public class DashboardTests
         Assert.Equal(new[] { Localization.T("update.up_to_date", "1.0.0"), Localization.T("update.check_failed") }, answers);
 
         rows = "[{\"app\":\"norrimex-mapper\",\"version\":\"1.3.0\",\"url\":\"https://example.invalid/setup-1.3.0.exe\",\"notes\":[\"Lebih cepat\"],\"required\":true}]";
+        form.Show();
         await UpdateChecker.CheckAndPromptAsync(form, server.Credentials);
+        Assert.True(form.IsDisposed, "a required update answered No leaves the program running");
         Assert.StartsWith(Localization.T("update.message", "1.3.0", "1.0.0", Localization.T("update.whats_new") + "\n• Lebih cepat\n\n"), answers[2]);
         Assert.EndsWith(Localization.T("update.required"), answers[2]);
         Assert.Equal("", File.ReadAllText(log));

@@ -36,6 +36,10 @@ public class ResumeTests
         var record = (MissionRecord)StandIn.Call(editor, "BuildRecord", "Resumed")!;
         var (reopened, _) = EditorTests.NewEditor(null, record);
         Assert.Equal(2, ((ResumePlan)StandIn.Call(reopened, "ResumePlan")!).StopIndex);
+
+        StandIn.Call(editor, "ClearArea");
+        editor.OpenWpml(Path.Combine(AppContext.BaseDirectory, "mission.kmz"));
+        Assert.Null(StandIn.Call(editor, "ResumePlan"));
     }
 
     [Fact]

@@ -76,8 +76,7 @@ public static class UpdateChecker
         var message = Localization.T("update.message", release.Version, CurrentVersion.ToString(3), notes);
         if (release.Required) message += "\n\n" + Localization.T("update.required");
         var answer = Show(form, message, MessageBoxButtons.YesNo, MessageBoxIcon.Information);
-        if (answer != DialogResult.Yes) return;
-        Browser.Open(release.Url);
+        if (answer == DialogResult.Yes) Browser.Open(release.Url);
         if (release.Required) Application.Exit();
     }
 
