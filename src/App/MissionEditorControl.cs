@@ -811,6 +811,7 @@ public class MissionEditorControl : UserControl
         {
             _result = GridMissionPlanner.Generate(_surveyPolygon, BuildOptions());
             _wpmlMission = null;
+            _elevation = Elevation.None;
         }
         catch (Exception ex)
         {

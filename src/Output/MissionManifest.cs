@@ -53,14 +53,15 @@ public static class MissionHistoryStore
     private static string GetPath(string userId) => Path.Combine(Dir(), "missions_" + userId + ".json");
     private static string GetPendingPath(string userId) => Path.Combine(Dir(), "missions_" + userId + ".pending.json");
 
-    public static List<MissionRecord> LoadAll(string userId)
+    // Callers about to write the list back pass throwIfUnreadable, so an unreadable file is never overwritten with an empty list.
+    public static List<MissionRecord> LoadAll(string userId, bool throwIfUnreadable = false)
     {
         lock (Lock)
         {
             string path = GetPath(userId);
             if (!File.Exists(path)) return new List<MissionRecord>();
             try { return JsonSerializer.Deserialize<List<MissionRecord>>(File.ReadAllText(path)) ?? new(); }
-            catch { return new List<MissionRecord>(); }
+            catch when (!throwIfUnreadable) { return new List<MissionRecord>(); }
         }
     }
 
@@ -68,7 +69,7 @@ public static class MissionHistoryStore
     {
         lock (Lock)
         {
-            var all = LoadAll(userId);
+            var all = LoadAll(userId, throwIfUnreadable: true);
             int i = all.FindIndex(m => m.Id == record.Id);
             if (i >= 0) all[i] = record; else all.Add(record);
             Save(userId, all);
@@ -93,7 +94,7 @@ public static class MissionHistoryStore
     {
         lock (Lock)
         {
-            var all = LoadAll(userId).Where(m => m.Id != missionId).ToList();
+            var all = LoadAll(userId, throwIfUnreadable: true).Where(m => m.Id != missionId).ToList();
             Save(userId, all);
             MarkPending(userId, missionId);
         }

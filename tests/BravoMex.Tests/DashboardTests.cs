@@ -100,6 +100,12 @@ public class DashboardTests
         await MissionSync.SyncAsync(server.Credentials, session);
         Assert.True(MissionHistoryStore.LoadPending(session.User.Id).ContainsKey(mine.Id));
         Assert.Equal(new[] { "Local edit", "Other" }, MissionHistoryStore.LoadAll(session.User.Id).Select(m => m.Name).OrderBy(n => n));
+
+        var unreadable = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + session.User.Id + ".json");
+        File.WriteAllText(unreadable, "[{");
+        await MissionSync.SyncAsync(server.Credentials, session);
+        Assert.DoesNotContain(server.Requests, r => r.StartsWith("DELETE"));
+        Assert.Equal("[{", File.ReadAllText(unreadable));
     }
 
     [Fact]

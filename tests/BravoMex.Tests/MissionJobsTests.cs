@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Xml.Linq;
 using BravoMex;
 
 namespace BravoMex.Tests;
@@ -48,6 +49,12 @@ public class MissionJobsTests
         Assert.Contains("Total missions for user: 1", StandIn.RunProgram("--mission-seed-test", user));
         Assert.Equal("Antapani Test", MissionHistoryStore.LoadAll(user).Single().Name);
         Assert.Contains("Usage:", StandIn.RunProgram("--mission-seed-test"));
+
+        var unreadable = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + user + ".json");
+        File.WriteAllText(unreadable, "[{\"Id\":\"a1\",\"Name\":\"Kebun A\"");
+        Assert.DoesNotContain("Total missions for user", StandIn.RunProgram("--mission-seed-test", user));
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => MissionHistoryStore.Delete(user, "a1"));
+        Assert.Equal("[{\"Id\":\"a1\",\"Name\":\"Kebun A\"", File.ReadAllText(unreadable));
     }
 
     [Fact]
@@ -77,6 +84,17 @@ public class MissionJobsTests
         Assert.Equal(new[] { 4.5, 6 }, back.Waypoints.Select(w => w.Speed));
         Assert.Equal(new[] { -120.0, 30 }, back.Waypoints.Select(w => w.Heading));
         Assert.Equal(6, back.Speed);
+
+        foreach (var pathType in new[] { "Full", "TurnOnly" })
+        {
+            (mission.PathType, mission.PhotoSpacingMeters) = (pathType, 20);
+            WpmlExporter.Export(mission, kmz, null);
+            using var archive = ZipFile.OpenRead(kmz);
+            var ids = XDocument.Load(archive.Entries.Single(e => e.FullName.EndsWith("waylines.wpml")).Open())
+                .Descendants().Where(e => e.Name.LocalName == "actionGroupId").Select(e => e.Value).ToList();
+            Assert.Equal(pathType == "Full" ? 2 : 3, ids.Count);
+            Assert.Equal(ids.Count, ids.Distinct().Count());
+        }
     }
 
     [Fact]

@@ -46,6 +46,12 @@ public class TerrainTests
         var (following, _) = EditorOver(Area, Takeoff, terrain: true);
         WaitForElevations(following);
         Assert.StartsWith(Localization.T("editor.check_terrain_on"), Checklist(following).First(r => r.StartsWith(Localization.T("editor.check_terrain_on"))));
+        // A denser route while the old ground heights are loaded: they must not be read for it.
+        var count = StandIn.Private<GridMissionResult>(following, "_result").Waypoints.Count;
+        Set(following, "_sideOverlap", 85.0);
+        StandIn.Call(following, "Regenerate");
+        Assert.True(StandIn.Private<GridMissionResult>(following, "_result").Waypoints.Count > count);
+        WaitForElevations(following);
         var kmz = Path.GetTempFileName() + ".kmz";
         following.ExportKmz(kmz);
         var exported = WpmlImporter.ImportMission(kmz).Waypoints;

@@ -148,12 +148,12 @@ public static class WpmlExporter
                 pointActions.Add(BuildTakePhotoAction(actionId++, index));
             }
 
-            actionGroups.Add(BuildActionGroup(1, index, "reachPoint", null, pointActions));
+            actionGroups.Add(BuildActionGroup(index, index, "reachPoint", null, pointActions));
         }
         else
         {
             actionGroups.Add(BuildActionGroup(
-                1,
+                2 * index,
                 index,
                 "reachPoint",
                 null,
@@ -162,7 +162,7 @@ public static class WpmlExporter
             if (options.IncludeHoverAndPhoto && !isLast)
             {
                 actionGroups.Add(BuildActionGroup(
-                    2,
+                    2 * index + 1,
                     index,
                     "multipleDistance",
                     mission.PhotoSpacingMeters,

@@ -56,7 +56,7 @@ public static class MissionSync
     {
         var pending = MissionHistoryStore.LoadPending(userId);
         if (pending.Count == 0) return;
-        var local = MissionHistoryStore.LoadAll(userId).ToDictionary(m => m.Id);
+        var local = MissionHistoryStore.LoadAll(userId, throwIfUnreadable: true).ToDictionary(m => m.Id);
         var confirmed = new Dictionary<string, string>();
         foreach (var change in pending)
         {
