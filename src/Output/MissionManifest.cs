@@ -53,7 +53,7 @@ public static class MissionHistoryStore
     private static string GetPath(string userId) => Path.Combine(Dir(), "missions_" + userId + ".json");
     private static string GetPendingPath(string userId) => Path.Combine(Dir(), "missions_" + userId + ".pending.json");
 
-    // Callers about to write the list back pass throwIfUnreadable, so an unreadable file is never overwritten with an empty list.
+    // Callers that write the list back or push it pass throwIfUnreadable, so an unreadable file is never overwritten or synced as an empty list.
     public static List<MissionRecord> LoadAll(string userId, bool throwIfUnreadable = false)
     {
         lock (Lock)
