@@ -8,7 +8,7 @@ namespace BravoMex;
 public static class WpmlExporter
 {
     private static readonly XNamespace Kml = "http://www.opengis.net/kml/2.2";
-    private static readonly XNamespace Wpml = "http://www.uav.com/wpmz/1.0.2";
+    private static readonly XNamespace Wpml = "http://www.dji.com/wpmz/1.0.2";
 
     public static void Export(MissionConfig mission, string kmzPath, WpmlExportOptions? options = null)
     {
