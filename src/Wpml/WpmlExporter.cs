@@ -89,11 +89,11 @@ public static class WpmlExporter
 
     private static XDocument BuildWaylinesWpml(MissionConfig mission, WpmlExportOptions options)
     {
-        var continuousShoot = mission.PathType == "TurnOnly" && mission.PhotoSpacingMeters > 0;
+        var continuousShoot = mission.PathType == nameof(WaypointPathType.TurnOnly) && mission.PhotoSpacingMeters > 0;
 
         double distanceMeters = 0;
         for (int i = 1; i < mission.Waypoints.Count; i++)
-            distanceMeters += HaversineMeters(mission.Waypoints[i - 1], mission.Waypoints[i]);
+            distanceMeters += PlanarDistanceMeters(mission.Waypoints[i - 1], mission.Waypoints[i]);
         double durationSeconds = mission.Speed > 0 ? distanceMeters / mission.Speed : 0;
 
         var folder = new XElement(Kml + "Folder",
@@ -112,7 +112,7 @@ public static class WpmlExporter
         return NewKmlDocument(document);
     }
 
-    private static double HaversineMeters(Waypoint a, Waypoint b)
+    private static double PlanarDistanceMeters(Waypoint a, Waypoint b)
     {
         var geoA = new GeoPoint(a.Latitude, a.Longitude);
         var geoB = new GeoPoint(b.Latitude, b.Longitude);
@@ -141,21 +141,21 @@ public static class WpmlExporter
             {
                 pointActions.Add(new XElement(Wpml + "action",
                     new XElement(Wpml + "actionId", actionId++),
-                    new XElement(Wpml + "actionActuatorFunc", "hover"),
+                    new XElement(Wpml + "actionActuatorFunc", WpmlReference.ActuatorFunc.Hover),
                     new XElement(Wpml + "actionActuatorFuncParam",
                         new XElement(Wpml + "hoverTime", FormatNumber(options.HoverSeconds)))));
 
                 pointActions.Add(BuildTakePhotoAction(actionId++, index));
             }
 
-            actionGroups.Add(BuildActionGroup(index, index, "reachPoint", null, pointActions));
+            actionGroups.Add(BuildActionGroup(index, index, WpmlReference.TriggerType.ReachPoint, null, pointActions));
         }
         else
         {
             actionGroups.Add(BuildActionGroup(
                 2 * index,
                 index,
-                "reachPoint",
+                WpmlReference.TriggerType.ReachPoint,
                 null,
                 new List<XElement> { BuildGimbalRotateAction(1, waypoint.GimbalPitch ?? mission.GimbalPitch) }));
 
@@ -164,7 +164,7 @@ public static class WpmlExporter
                 actionGroups.Add(BuildActionGroup(
                     2 * index + 1,
                     index,
-                    "multipleDistance",
+                    WpmlReference.TriggerType.MultipleDistance,
                     mission.PhotoSpacingMeters,
                     new List<XElement> { BuildTakePhotoAction(1, index) }));
             }
@@ -178,14 +178,14 @@ public static class WpmlExporter
             new XElement(Wpml + "executeHeight", FormatNumber(waypoint.Altitude)),
             new XElement(Wpml + "waypointSpeed", FormatNumber(waypoint.Speed)),
             new XElement(Wpml + "waypointHeadingParam",
-                new XElement(Wpml + "waypointHeadingMode", waypoint.FaceHeading ? "smoothTransition" : "followWayline"),
+                new XElement(Wpml + "waypointHeadingMode", waypoint.FaceHeading ? WpmlReference.HeadingMode.SmoothTransition : WpmlReference.HeadingMode.FollowWayline),
                 new XElement(Wpml + "waypointHeadingAngle", FormatNumber(waypoint.Heading)),
                 new XElement(Wpml + "waypointPoiPoint", "0.000000,0.000000,0.000000"),
                 new XElement(Wpml + "waypointHeadingAngleEnable", waypoint.FaceHeading ? 1 : 0),
                 new XElement(Wpml + "waypointHeadingPathMode", "followBadArc"),
                 new XElement(Wpml + "waypointHeadingPoiIndex", 0)),
             new XElement(Wpml + "waypointTurnParam",
-                new XElement(Wpml + "waypointTurnMode", "toPointAndPassWithContinuityCurvature"),
+                new XElement(Wpml + "waypointTurnMode", WpmlReference.TurnMode.ToPointAndPassWithContinuityCurvature),
                 new XElement(Wpml + "waypointTurnDampingDist", 0)),
             new XElement(Wpml + "useStraightLine", 0),
             actionGroups,
@@ -219,7 +219,7 @@ public static class WpmlExporter
     {
         return new XElement(Wpml + "action",
             new XElement(Wpml + "actionId", actionId),
-            new XElement(Wpml + "actionActuatorFunc", "gimbalEvenlyRotate"),
+            new XElement(Wpml + "actionActuatorFunc", WpmlReference.ActuatorFunc.GimbalEvenlyRotate),
             new XElement(Wpml + "actionActuatorFuncParam",
                 new XElement(Wpml + "gimbalPitchRotateAngle", FormatNumber(gimbalPitch)),
                 new XElement(Wpml + "gimbalRollRotateAngle", 0),
@@ -230,7 +230,7 @@ public static class WpmlExporter
     {
         return new XElement(Wpml + "action",
             new XElement(Wpml + "actionId", actionId),
-            new XElement(Wpml + "actionActuatorFunc", "takePhoto"),
+            new XElement(Wpml + "actionActuatorFunc", WpmlReference.ActuatorFunc.TakePhoto),
             new XElement(Wpml + "actionActuatorFuncParam",
                 new XElement(Wpml + "fileSuffix", waypointIndex + 1),
                 new XElement(Wpml + "payloadPositionIndex", 0)));
