@@ -29,15 +29,13 @@ public class GridMissionOptions
     public bool Crosshatch { get; set; } = false;
 
     /// <summary>
-    /// Compass angle (degrees, 0 = north, increasing eastward) for the flight lines,
-    /// instead of a convex hull's minimum-area-rectangle orientation. Only applies to
-    /// <see cref="WaypointPathType.StopAndGo"/>.
+    /// Angle (degrees) of the flight lines, instead of the convex hull's minimum-area-rectangle
+    /// orientation; 0 = that orientation (the editor's "auto").
     /// </summary>
     public double FlightAngleDegrees { get; set; }
 
     /// <summary>
-    /// Vertical staircase pass options, appended as a final segment only under
-    /// <see cref="WaypointPathType.CurvedFlyThrough"/>. Null = off (default).
+    /// 3D scan options (the 3D Area passes or an Orbit), see <see cref="Survey3DOptions"/>. Null = off (default).
     /// </summary>
     public Survey3DOptions? Survey3D { get; set; } = null;
 }

@@ -33,11 +33,11 @@ namespace BravoMex
 
             double areaSquareMeters = GeoMath.PolygonAreaSquareMeters(planarPolygon);
 
-            double sensorWidthM = (options.Camera.SensorWidthMm / 1000.0) * options.AltitudeMeters
+            double gsdMeters = (options.Camera.SensorWidthMm / 1000.0) * options.AltitudeMeters
                 / ((options.Camera.FocalLengthMm / 1000.0) * options.Camera.ImageWidthPx);
 
-            double groundSwathWidth = options.Camera.ImageWidthPx * sensorWidthM;
-            double groundSwathHeight = options.Camera.ImageHeightPx * sensorWidthM;
+            double groundSwathWidth = options.Camera.ImageWidthPx * gsdMeters;
+            double groundSwathHeight = options.Camera.ImageHeightPx * gsdMeters;
 
             double lineSpacing = Math.Max(groundSwathWidth * (1.0 - options.SideOverlapPercent / 100.0), 1.0);
             double photoSpacing = Math.Max(groundSwathHeight * (1.0 - options.FrontOverlapPercent / 100.0), 1.0);
@@ -58,8 +58,8 @@ namespace BravoMex
                 // heading+90°.
                 var s3d = options.Survey3D;
                 // Negative pitch = camera tilted down.
-                var scannerPitch = -ObliqueTilt(s3d.ObliquePitch);
-                double obliqueMargin = ObliqueMarginMeters(options.AltitudeMeters, scannerPitch);
+                var obliquePitch = -ObliqueTilt(s3d.ObliquePitch);
+                double obliqueMargin = ObliqueMarginMeters(options.AltitudeMeters, obliquePitch);
                 planarWaypoints = new List<PlanarPoint>();
                 gimbalPitches = new List<double>();
                 void AppendPass(List<PlanarPoint> pass, double passPitch)
@@ -73,8 +73,8 @@ namespace BravoMex
                 }
                 // Each oblique line spacing is derived from the footprint's extent across its own
                 // scan direction - the two oblique passes scan different axes of the footprint.
-                AppendPass(GenerateGridPass(planarPolygon, angle, ObliqueLineSpacing(planarPolygon, angle, lineSpacing, groundSwathWidth), photoSpacing, options.PathType, obliqueMargin), scannerPitch);
-                AppendPass(GenerateGridPass(planarPolygon, angle + Math.PI / 2.0, ObliqueLineSpacing(planarPolygon, angle + Math.PI / 2.0, lineSpacing, groundSwathWidth), photoSpacing, options.PathType, obliqueMargin), scannerPitch);
+                AppendPass(GenerateGridPass(planarPolygon, angle, ObliqueLineSpacing(planarPolygon, angle, lineSpacing, groundSwathWidth), photoSpacing, options.PathType, obliqueMargin), obliquePitch);
+                AppendPass(GenerateGridPass(planarPolygon, angle + Math.PI / 2.0, ObliqueLineSpacing(planarPolygon, angle + Math.PI / 2.0, lineSpacing, groundSwathWidth), photoSpacing, options.PathType, obliqueMargin), obliquePitch);
             }
             else
             {
@@ -112,7 +112,7 @@ namespace BravoMex
             return new GridMissionResult
             {
                 Waypoints = geoWaypoints,
-                GsdCmPerPixel = sensorWidthM * 100.0,
+                GsdCmPerPixel = gsdMeters * 100.0,
                 AreaHectares = areaSquareMeters / 10_000.0,
                 DistanceMeters = distance,
                 EstimatedDuration = duration,
@@ -158,16 +158,16 @@ namespace BravoMex
             }
 
             // Serpentine: send the drone back and forth so lines connect in a flyable zig-zag.
-            var orderedLines = new List<PlanarPoint>();
+            var orderedPoints = new List<PlanarPoint>();
             for (int i = 0; i < lines.Count; i++)
             {
                 bool reverse = i % 2 == 1;
                 var from = reverse ? lines[i].To : lines[i].From;
                 var to = reverse ? lines[i].From : lines[i].To;
-                orderedLines.AddRange(PointsAlongLine(from, to, photoSpacing, pathType));
+                orderedPoints.AddRange(PointsAlongLine(from, to, photoSpacing, pathType));
             }
 
-            return orderedLines.Select(p => GeoMath.Rotate(p, angle)).ToList();
+            return orderedPoints.Select(p => GeoMath.Rotate(p, angle)).ToList();
         }
 
         private static IEnumerable<PlanarPoint> PointsAlongLine(PlanarPoint from, PlanarPoint to, double spacing, WaypointPathType pathType)
@@ -293,13 +293,13 @@ namespace BravoMex
             double flightSeconds = options.SpeedMetersPerSecond > 0 ? (flightPath + transitDistance) / options.SpeedMetersPerSecond : 0;
             var duration = TimeSpan.FromSeconds(flightSeconds + waypoints.Count * OrbitSecondsPerPhoto + climbSeconds);
 
-            double sensorWidthM = (options.Camera.SensorWidthMm / 1000.0) * distance
+            double gsdMeters = (options.Camera.SensorWidthMm / 1000.0) * distance
                 / ((options.Camera.FocalLengthMm / 1000.0) * options.Camera.ImageWidthPx);
 
             return new GridMissionResult
             {
                 Waypoints = waypoints.Select(p => GeoMath.ProjectToGeo(p, origin)).ToList(),
-                GsdCmPerPixel = sensorWidthM * 100.0,
+                GsdCmPerPixel = gsdMeters * 100.0,
                 AreaHectares = GeoMath.PolygonAreaSquareMeters(planarPolygon) / 10_000.0,
                 DistanceMeters = flightPath,
                 EstimatedDuration = duration,
