@@ -151,7 +151,7 @@ namespace BravoMex
 
         private static void DrawSurveyIllustration(Graphics g, RectangleF box)
         {
-            PointF P(float bx, float cy) => new PointF(box.X + box.Width * bx, box.Y + box.Height * cy);
+            PointF P(float x, float y) => new PointF(box.X + box.Width * x, box.Y + box.Height * y);
 
             // Subtle framed card backdrop for depth.
             Theme.PaintCard(g, Rectangle.Round(box), Theme.S(18), Theme.NavyHover, Theme.NavyLine, 1f);
@@ -161,7 +161,7 @@ namespace BravoMex
             using (var poly = new GraphicsPath())
             {
                 poly.AddPolygon(new[] { boundaryA, boundaryB, boundaryC, boundaryD });
-                using (var fill = new SolidBrush(Color.FromArgb(60, 42, 157, 143))) g.FillPath(fill, poly);
+                using (var fill = new SolidBrush(Color.FromArgb(60, Theme.Teal))) g.FillPath(fill, poly);
                 using (var pen = new Pen(Theme.Teal, Theme.S(2.5f)) { LineJoin = LineJoin.Round }) g.DrawPath(pen, poly);
             }
 
@@ -176,7 +176,7 @@ namespace BravoMex
                 waypoints[i * 2] = i % 2 == 0 ? right : left;
                 waypoints[i * 2 + 1] = i % 2 == 0 ? left : right;
             }
-            using (var path = new Pen(Theme.Coral, Theme.S(2f)) { LineJoin = LineJoin.Round }) g.DrawLines(path, waypoints);
+            using (var pen = new Pen(Theme.Coral, Theme.S(2f)) { LineJoin = LineJoin.Round }) g.DrawLines(pen, waypoints);
             using (var dot = new SolidBrush(Theme.Bg))
             using (var ring = new Pen(Theme.Coral, Theme.S(1.6f)))
                 foreach (var wp in waypoints)
@@ -258,8 +258,7 @@ namespace BravoMex
             _statusLabel.Text = Localization.T("login.opening_browser");
             try
             {
-                SupabaseSession session = await SupabaseAuthClient.SignInWithGoogleAsync(creds);
-                Session = session;
+                Session = await SupabaseAuthClient.SignInWithGoogleAsync(creds);
                 DialogResult = DialogResult.OK;
                 Close();
             }

@@ -90,8 +90,7 @@ public static class GeoMath
                 }
                 hull.Add(p);
             }
-            var half = hull.ToArray();
-            return half;
+            return hull.ToArray();
         }
 
         var lower = BuildHalf(pts);

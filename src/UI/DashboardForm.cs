@@ -5,8 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace BravoMex
 {
@@ -599,10 +597,9 @@ namespace BravoMex
             else
                 foreach (var mission in missions)
                 {
-                    var m = mission;   // capture per-iteration
-                    var card = new MissionCard(m, MissionArea(m)) { Height = Theme.S(290) };
-                    card.Click += (s, e) => ShowEditor(m);
-                    card.ContextMenuStrip = BuildMissionMenu(m);
+                    var card = new MissionCard(mission, MissionArea(mission)) { Height = Theme.S(290) };
+                    card.Click += (s, e) => ShowEditor(mission);
+                    card.ContextMenuStrip = BuildMissionMenu(mission);
                     card.MenuRequested += at => card.ContextMenuStrip.Show(card, at);
                     _missionGrid.Controls.Add(card);
                 }
@@ -657,8 +654,7 @@ namespace BravoMex
         {
             if (mission.MissionType == "Wpml" || mission.SurveyPolygon == null || mission.SurveyPolygon.Count < 3) return 0;
             var surveyPts = mission.SurveyPolygon.Select(p => new GeoPoint(p.Lat, p.Lng)).ToList();
-            var sPts = GeoMath.ToPlanar(surveyPts).Item1;
-            return GeoMath.PolygonAreaSquareMeters(sPts) / 10000.0;
+            return GeoMath.PolygonAreaSquareMeters(GeoMath.ToPlanar(surveyPts).Planar) / 10000.0;
         }
 
         private enum AppTab { Mapper }

@@ -67,7 +67,7 @@ internal class MissionCard : Button
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Bg);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        var radius = (float)Theme.S(18);
+        var radius = Theme.S(18);
         using var path = Theme.RoundedRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), radius);
         using (var fill = new SolidBrush(Theme.Surface)) g.FillPath(fill, path);
 
@@ -76,14 +76,13 @@ internal class MissionCard : Button
         if (_satellite is not null && _view is not null)
         {
             // 按图片自身的长宽比“填满”缩略图：放大裁切，让选区尽量占满版面而不是被压在角上
-            var scale = (float)Math.Max(thumbRect.Width / _satellite.Width, thumbRect.Height / _satellite.Height);
+            var scale = Math.Max(thumbRect.Width / _satellite.Width, thumbRect.Height / _satellite.Height);
             var destW = _satellite.Width * scale; var destH = _satellite.Height * scale;
             var ox = thumbRect.X + (thumbRect.Width - destW) / 2; var oy = thumbRect.Y + (thumbRect.Height - destH) / 2;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             g.DrawImage(_satellite, ox, oy, destW, destH);
-            var windowView = _view.Value;
             var screenPoints = MissionThumbnails.Points(_mission)
-                .Select(p => windowView.ToImage(p.Item1, p.Item2))
+                .Select(p => _view.Value.ToImage(p.Item1, p.Item2))
                 .Select(p => new PointF(ox + p.X * scale, oy + p.Y * scale))
                 .ToArray();
             DrawGeometry(g, screenPoints, true);
@@ -181,9 +180,9 @@ internal class MissionCard : Button
         if (screen.Length < 3) return;
         using var polygon = new GraphicsPath();
         polygon.AddPolygon(screen);
-        using (var overlay = new SolidBrush(Color.FromArgb(onImagery ? 70 : 52, 42, 157, 143))) g.FillPath(overlay, polygon);
+        using (var overlay = new SolidBrush(Color.FromArgb(onImagery ? 70 : 52, Theme.Teal))) g.FillPath(overlay, polygon);
         var saved = g.Save(); g.IntersectClip(new Region(polygon));
-        using (var lines = new Pen(Color.FromArgb(220, 231, 111, 81), Theme.S(1.3f)))
+        using (var lines = new Pen(Color.FromArgb(220, Theme.Coral), Theme.S(1.3f)))
         {
             var bounds = polygon.GetBounds();
             for (var x = bounds.Left + Theme.S(7); x < bounds.Right; x += Theme.S(9))

@@ -253,7 +253,6 @@ internal class StepperControl : Control
         g.Clear(Parent?.BackColor ?? Theme.Surface);
         Theme.PaintCard(g, ClientRectangle, Height / 2f, Theme.SurfaceAlt, Focused ? Theme.Teal : Color.Transparent, Focused ? Theme.S(2f) : Theme.S(1f));
         using var numFont = Theme.Mono(8.5f);
-        using var accent = new Pen(Theme.CoralInk, Theme.S(2f));
         for (int i = 0; i < _labels.Length; i++)
         {
             int step = i + 1;
