@@ -40,7 +40,7 @@ public class MissionRecord
     public GeoPointDto? ResumePoint { get; set; }
 }
 
-// Persisted per user in %LocalAppData%\DroneNationMapper.
+// Persisted per user in %LocalAppData%\NorriMexMapper.
 public static class MissionHistoryStore
 {
     internal static readonly object Lock = new();

@@ -57,7 +57,7 @@ internal class MissionCard : Button
     protected override void OnClick(EventArgs e) { if (_suppressClick) { _suppressClick = false; return; } base.OnClick(e); }
     protected override void Dispose(bool disposing)
     {
-        // 不释放 _satellite：缩略图缓存会共享同一张图片。
+        // _satellite is not disposed: the thumbnail cache shares the same image.
         if (disposing) ContextMenuStrip?.Dispose();
         base.Dispose(disposing);
     }
@@ -75,7 +75,7 @@ internal class MissionCard : Button
         var saved = g.Save(); g.SetClip(path); g.IntersectClip(thumbRect);
         if (_satellite is not null && _view is not null)
         {
-            // 按图片自身的长宽比“填满”缩略图：放大裁切，让选区尽量占满版面而不是被压在角上
+            // Fill the thumbnail at the image's own aspect ratio: scale up and crop, so the area fills the card instead of sitting in a corner
             var scale = Math.Max(thumbRect.Width / _satellite.Width, thumbRect.Height / _satellite.Height);
             var destW = _satellite.Width * scale; var destH = _satellite.Height * scale;
             var ox = thumbRect.X + (thumbRect.Width - destW) / 2; var oy = thumbRect.Y + (thumbRect.Height - destH) / 2;
@@ -120,7 +120,7 @@ internal class MissionCard : Button
         using var meta = Theme.Body(8.75f);
         using var info = Theme.Mono(8.5f);
         using var badgeFont = Theme.BodySemibold(8f);
-        // 任务类型角标
+        // Mission type badge
         var typeText = _mission.MissionType == "Wpml" ? Localization.T("card.type_wpml") : Localization.T("card.type_grid");
         var badgeW = TextRenderer.MeasureText(g, typeText, badgeFont, Size.Empty, TextFormatFlags.NoPadding).Width + Theme.S(18);
         var badge = new Rectangle(Width - pad - badgeW, textY, badgeW, Theme.S(22));
@@ -146,12 +146,12 @@ internal class MissionCard : Button
 
     private void DrawShape(Graphics g, RectangleF box)
     {
-        // 航点任务用航线几何，其余任务用勘测多边形。
+        // Waypoint missions draw their route, the others their survey polygon.
         var geoPoints = _mission.MissionType == "Wpml"
             ? (_mission.Waypoints ?? []).Select(w => (w.Latitude, w.Longitude)).ToList()
             : (_mission.SurveyPolygon ?? []).Select(p => (p.Lat, p.Lng)).ToList();
         if (geoPoints.Count < 2) return;
-        // 先放到一个以自身中心为原点的平面（纬度换算成与经度相同量度），再整体缩放进缩略图区域
+        // Put the points on a plane (latitude scaled to the same measure as longitude), then scale the whole shape into the thumbnail box
         var lat0 = geoPoints.Average(p => p.Item1) * Math.PI / 180;
         var planePoints = geoPoints.Select(p => (X: p.Item2 * Math.Cos(lat0), Y: -p.Item1)).ToList();
         var minX = planePoints.Min(p => p.X); var maxX = planePoints.Max(p => p.X);
