@@ -592,7 +592,6 @@ internal class Program
     {
         const string userId = "duplicate-selftest";
         var lines = new List<string>();
-        var opts = new System.Text.Json.JsonSerializerOptions();
 
         var source = new MissionRecord
         {
@@ -616,7 +615,7 @@ internal class Program
             copyOfShape.Id = "";
             copyOfShape.Name = "";
             copyOfShape.CreatedAt = default;
-            return System.Text.Json.JsonSerializer.Serialize(copyOfShape, opts);
+            return System.Text.Json.JsonSerializer.Serialize(copyOfShape);
         }
 
         lines.Add($"count={all.Count} (expect 2)");
