@@ -160,6 +160,7 @@ namespace BravoMex
             ["error.mission_create_failed_msg"] = ("Gagal membuat mission: {0}", "Failed to generate mission: {0}"),
             ["error.export_failed_title"] = ("Export gagal", "Export failed"),
             ["error.export_failed_msg"] = ("Gagal export: {0}", "Export failed: {0}"),
+            ["error.save_failed_msg"] = ("Gagal menyimpan mission: {0}", "Failed to save mission: {0}"),
             ["error.pro_feature_required_title"] = ("Fitur PRO", "PRO Feature"),
             ["error.pro_feature_required_msg"] = ("Fitur ini cuma tersedia untuk akun PRO. Upgrade ke PRO dari Dashboard untuk memakainya.", "This is a PRO-only feature. Upgrade to PRO from the Dashboard to use it."),
             ["error.elevation_fetch_failed_msg"] = ("Gagal mengambil data elevasi tanah: {0}\n\nExport ditahan selama Terrain Following aktif tanpa data elevasi. Coba lagi saat online, atau matikan Terrain Following.", "Failed to fetch ground elevation data: {0}\n\nExport is held back while Terrain Following is on without elevation data. Try again when online, or turn Terrain Following off."),

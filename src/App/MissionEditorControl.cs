@@ -973,7 +973,12 @@ public class MissionEditorControl : UserControl
             }
         }
         var record = BuildRecord(name);
-        MissionHistoryStore.Upsert(_session.User.Id, record);
+        try { MissionHistoryStore.Upsert(_session.User.Id, record); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            ShowMessage(Localization.T("error.save_failed_msg", ex.Message), Localization.T("common.error"), MessageBoxButtons.OK);
+            return;
+        }
         _mission = record;
         UpdateTitle();
         SetStatus(Localization.T("status.saved_to_dashboard", name));

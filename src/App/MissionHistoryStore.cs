@@ -109,8 +109,8 @@ public static class MissionHistoryStore
         }
     }
 
-    // Records whose latest change has not been confirmed by the server.
-    internal static Dictionary<string, string> LoadPending(string userId)
+    // Records whose latest change has not been confirmed by the server; callers that write the markers back or merge by them pass throwIfUnreadable.
+    internal static Dictionary<string, string> LoadPending(string userId, bool throwIfUnreadable = false)
     {
         lock (Lock)
         {
@@ -120,7 +120,7 @@ public static class MissionHistoryStore
                 if (!File.Exists(path)) return new Dictionary<string, string>();
                 return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new Dictionary<string, string>();
             }
-            catch { return new Dictionary<string, string>(); }
+            catch when (!throwIfUnreadable) { return new Dictionary<string, string>(); }
         }
     }
 
@@ -130,7 +130,7 @@ public static class MissionHistoryStore
     {
         lock (Lock)
         {
-            var pending = LoadPending(userId);
+            var pending = LoadPending(userId, throwIfUnreadable: true);
             foreach (var sentRevision in sent)
                 if (pending.TryGetValue(sentRevision.Key, out string? current) && current == sentRevision.Value)
                     pending.Remove(sentRevision.Key);
@@ -142,7 +142,7 @@ public static class MissionHistoryStore
     // be mistaken for the same revision.
     private static void MarkPending(string userId, string missionId)
     {
-        var pending = LoadPending(userId);
+        var pending = LoadPending(userId, throwIfUnreadable: true);
         pending[missionId] = Guid.NewGuid().ToString("N");
         SavePending(userId, pending);
     }

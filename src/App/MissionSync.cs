@@ -35,7 +35,7 @@ public static class MissionSync
             lock (MissionHistoryStore.Lock)
             {
                 var local = MissionHistoryStore.LoadAll(userId);
-                var pending = MissionHistoryStore.LoadPending(userId);
+                var pending = MissionHistoryStore.LoadPending(userId, throwIfUnreadable: true);
                 var merged = remote.Select(r => r.data).Where(m => m != null && !pending.ContainsKey(m.Id)).ToList();
                 merged.AddRange(local.Where(m => pending.ContainsKey(m.Id)));
                 if (JsonSerializer.Serialize(merged.OrderBy(m => m.Id)) != JsonSerializer.Serialize(local.OrderBy(m => m.Id)))

@@ -49,7 +49,10 @@ public static class ResumePlanner
                 Heading = resumeAt.Heading, GimbalPitch = resumeAt.GimbalPitch, FaceHeading = resumeAt.FaceHeading,
             },
         };
-        remaining.AddRange(route.Skip(next).Where((w, i) => i > 0 || GeoMath.Distance(startPlanar, planar[next]) >= 0.5));
+        remaining.AddRange(route.Skip(next).Where((w, i) => i > 0 || GeoMath.Distance(startPlanar, planar[next]) >= 0.5).Select(w => new Waypoint
+        {
+            Latitude = w.Latitude, Longitude = w.Longitude, Altitude = w.Altitude, Speed = w.Speed, Heading = w.Heading, GimbalPitch = w.GimbalPitch, FaceHeading = w.FaceHeading,
+        }));
         for (int i = 0; i < remaining.Count; i++) remaining[i].Index = i;
 
         var donePath = route.Take(leg + 1).Select(w => new GeoPoint(w.Latitude, w.Longitude)).ToList();

@@ -123,7 +123,11 @@ public static class PetaKeun3DLink
             };
             return dirs.Where(Directory.Exists)
                 .SelectMany(d => Directory.GetFiles(d, "*.desktop"))
-                .Any(f => File.ReadAllText(f).Contains("x-scheme-handler/petakeun3d"));
+                .Any(f =>
+                {
+                    try { return File.ReadAllText(f).Contains("x-scheme-handler/petakeun3d"); }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
+                });
         }
         catch
         {

@@ -59,6 +59,7 @@ namespace BravoMex
             Load += async (s, e) =>
             {
                 RefreshMissionList();
+                _lastSyncUtc = DateTime.UtcNow;   // this handler's own sync below is the first: Activated must not start another meanwhile
                 // Start the (small) app-update lookup before awaiting anything else, so the
                 // check-update popup below never runs while a slower fetch is still pending.
                 _pk3dRelease = await UpdateChecker.FetchPetaKeun3DAsync(_credentials);

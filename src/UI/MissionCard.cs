@@ -181,7 +181,7 @@ internal class MissionCard : Button
         using var polygon = new GraphicsPath();
         polygon.AddPolygon(screen);
         using (var overlay = new SolidBrush(Color.FromArgb(onImagery ? 70 : 52, Theme.Teal))) g.FillPath(overlay, polygon);
-        var saved = g.Save(); g.IntersectClip(new Region(polygon));
+        var saved = g.Save(); g.SetClip(polygon, CombineMode.Intersect);
         using (var lines = new Pen(Color.FromArgb(220, Theme.Coral), Theme.S(1.3f)))
         {
             var bounds = polygon.GetBounds();

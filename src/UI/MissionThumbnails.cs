@@ -85,7 +85,7 @@ public static class MissionThumbnails
         var key = string.Join(",", view.Zoom, Math.Round(view.Left), Math.Round(view.Top));
         lock (s_cache)
         {
-            if (!s_cache.TryGetValue(key, out var task))
+            if (!s_cache.TryGetValue(key, out var task) || task.IsCompleted && task.Result == null)
             {
                 task = StitchAsync(view);
                 s_cache[key] = task;
@@ -96,9 +96,10 @@ public static class MissionThumbnails
 
     private static async Task<Image?> StitchAsync(View view)
     {
+        Bitmap? bitmap = null;
         try
         {
-            var bitmap = new Bitmap(view.Width, view.Height);
+            bitmap = new Bitmap(view.Width, view.Height);
             using var g = Graphics.FromImage(bitmap);
             int x0 = (int)Math.Floor(view.Left / TileSize), x1 = (int)Math.Floor((view.Left + view.Width) / TileSize);
             int y0 = (int)Math.Floor(view.Top / TileSize), y1 = (int)Math.Floor((view.Top + view.Height) / TileSize);
@@ -113,6 +114,7 @@ public static class MissionThumbnails
         }
         catch
         {
+            bitmap?.Dispose();
             return null;
         }
     }

@@ -81,7 +81,11 @@ public class DashboardTests
         MissionHistoryStore.Delete(user, drop.Id);
         Assert.False((await MissionSync.SyncAsync(StandIn.Credentials, session)).Changed);
         Assert.True(MissionHistoryStore.LoadPending(user).ContainsKey(drop.Id));
+        var elsewhere = Mission("Elsewhere", "DJI Air 3");
+        elsewhere.SurveyPolygon.ForEach(p => p.Lat += 10);
+        Assert.Null(await MissionThumbnails.GetAsync(elsewhere, 600, 140));
         StandIn.Start(port);
+        Assert.NotNull(await MissionThumbnails.GetAsync(elsewhere, 600, 140));
         await MissionSync.SyncAsync(StandIn.Credentials, session);
         Assert.Empty(MissionHistoryStore.LoadPending(user));
         MissionHistoryStore.ReplaceAll(user, new List<MissionRecord>());
@@ -100,6 +104,15 @@ public class DashboardTests
         await MissionSync.SyncAsync(server.Credentials, session);
         Assert.True(MissionHistoryStore.LoadPending(session.User.Id).ContainsKey(mine.Id));
         Assert.Equal(new[] { "Local edit", "Other" }, MissionHistoryStore.LoadAll(session.User.Id).Select(m => m.Name).OrderBy(n => n));
+
+        var pendingFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + session.User.Id + ".pending.json");
+        var markers = File.ReadAllText(pendingFile);
+        File.WriteAllText(pendingFile, "{");
+        await MissionSync.SyncAsync(server.Credentials, session);
+        Assert.Throws<System.Text.Json.JsonException>(() => MissionHistoryStore.Upsert(session.User.Id, Mission("Another", "DJI Air 3")));
+        Assert.Equal("{", File.ReadAllText(pendingFile));
+        Assert.Contains("Local edit", MissionHistoryStore.LoadAll(session.User.Id).Select(m => m.Name));
+        File.WriteAllText(pendingFile, markers);
 
         var unreadable = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + session.User.Id + ".json");
         File.WriteAllText(unreadable, "[{");
@@ -205,7 +218,10 @@ public class DashboardTests
     {
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
         Directory.CreateDirectory(dir);
-        var desktop = Path.Combine(dir, "petakeun3d-test.desktop");
+        var broken = Path.Combine(dir, "petakeun3d-broken.desktop");
+        System.Diagnostics.Process.Start("ln", $"-sf /nonexistent-petakeun3d \"{broken}\"")!.WaitForExit();
+        Directory.CreateDirectory("/usr/local/share/applications");   // scanned after the user's folder
+        var desktop = Path.Combine("/usr/local/share/applications", "petakeun3d-test.desktop");
         File.WriteAllText(desktop, "[Desktop Entry]\nType=Application\nExec=petakeun3d %u\nMimeType=x-scheme-handler/petakeun3d;\n");
         try
         {
@@ -216,6 +232,7 @@ public class DashboardTests
         finally
         {
             File.Delete(desktop);
+            File.Delete(broken);
         }
         Assert.False(PetaKeun3DLink.DesktopInstalled());
     }

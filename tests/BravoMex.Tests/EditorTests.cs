@@ -105,6 +105,11 @@ public class EditorTests
         var backButton = editor.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<PillButton>()).First(b => b.Text == Localization.T("editor.dashboard"));
         backButton.PerformClick();
         Assert.True(back);
+
+        var (saving, messages) = NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, record);
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + user + ".json"), "[{");
+        saving.SaveToDashboardAsync("Renamed").GetAwaiter().GetResult();
+        Assert.StartsWith(Localization.T("error.save_failed_msg", ""), messages.Single());
     }
 
     [Fact]

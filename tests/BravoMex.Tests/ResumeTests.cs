@@ -69,6 +69,7 @@ public class ResumeTests
         Assert.Equal(1, between.StopIndex);
         Assert.Equal(4, between.Remaining.Count);
         Assert.Equal(2, between.DonePath.Count);
+        Assert.Equal(new[] { 1, 2, 3, 4 }, route.Select(w => w.Index));
         Assert.False(between.Finished);
 
         var after = ResumePlanner.Build(route, new GeoPoint(-6.92, 107.617));
