@@ -89,7 +89,7 @@ public class EditorTests
     }
 
     [Fact]
-    public void SavedMission_OpensWithItsAreaAndSettings_AndBackIsRaised()
+    public async Task SavedMission_OpensWithItsAreaAndSettings_AndBackIsRaised()
     {
         var user = "open-" + Guid.NewGuid().ToString("N");
         StandIn.RunProgram("--mission-seed-test", user);
@@ -108,7 +108,7 @@ public class EditorTests
 
         var (saving, messages) = NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, record);
         File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + user + ".json"), "[{");
-        saving.SaveToDashboardAsync("Renamed").GetAwaiter().GetResult();
+        await saving.SaveToDashboardAsync("Renamed");
         Assert.StartsWith(Localization.T("error.save_failed_msg", ""), messages.Single());
     }
 
