@@ -95,7 +95,7 @@ public class EditorTests
         StandIn.RunProgram("--mission-seed-test", user);
         var record = MissionHistoryStore.LoadAll(user).Single();
         record.Takeoff = new GeoPointDto { Lat = -6.9176, Lng = 107.6618 };
-        var (editor, _) = NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, record);
+        var (editor, messages) = NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, record);
         Assert.Equal(4, StandIn.Private<List<GeoPoint>>(editor, "_surveyPolygon").Count);
         Assert.Equal(DroneCatalog.Air3, StandIn.Private<DroneCameraSpec>(editor, "_drone"));
         Assert.NotNull(StandIn.Private<GeoPoint?>(editor, "_takeoffPoint"));
@@ -106,9 +106,8 @@ public class EditorTests
         backButton.PerformClick();
         Assert.True(back);
 
-        var (saving, messages) = NewEditor(new SupabaseSession { User = new SupabaseUser { Id = user } }, record);
         File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriMexMapper", "missions_" + user + ".json"), "[{");
-        await saving.SaveToDashboardAsync("Renamed");
+        await editor.SaveToDashboardAsync("Renamed");
         Assert.StartsWith(Localization.T("error.save_failed_msg", ""), messages.Single());
     }
 
